@@ -5,8 +5,8 @@ using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using EVRARO.Editing;
-using static EVRARO.Editing.TransformProperty;
+using AX.Editing;
+using static AX.Editing.TransformProperty;
 
 namespace EVRARO;
 

@@ -1,4 +1,4 @@
-using EVRARO.Editing;
+using AX.Editing;
 
 namespace EVRARO;
 

@@ -276,10 +276,10 @@ public sealed partial class MainWindow
 
     /// <summary>구간 저장 출력 — 저장 폴더에 갈 다음 이름.</summary>
     private string NextTrimPath(string source, bool mute, string extension = ".mp4")
-        => EVRARO.Editing.ExportFlow.NextTrimPath(source, OutputDirectory, mute, extension);
+        => AX.Editing.ExportFlow.NextTrimPath(source, OutputDirectory, mute, extension);
 
     private string NextCropPath(string source, string extension = ".mp4")
-        => EVRARO.Editing.ExportFlow.NextCropPath(source, OutputDirectory, extension);
+        => AX.Editing.ExportFlow.NextCropPath(source, OutputDirectory, extension);
 
     /// <summary>시퀀스 영역을 인코더가 받는 짝수 치수로 좁힌다(16 미만이거나 벗어나면 null).</summary>
     private static PixelRect? EvenCrop(PixelRect area, int videoWidth, int videoHeight)

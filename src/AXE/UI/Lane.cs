@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Windows;
-using EVRARO.Editing;
+using AX.Editing;
 using AXE.Services;
 
 namespace EVRARO;

@@ -2,7 +2,7 @@ namespace EVRARO;
 
 using System;
 
-using EVRARO.Editing;
+using AX.Editing;
 
 /// One timeline's reading of what the strip paints: a pitch across and a rate to round the frames
 /// onto.

@@ -3,7 +3,7 @@ namespace EVRARO;
 using System;
 using System.Collections.Generic;
 
-using EVRARO.Editing;
+using AX.Editing;
 
 /// How a hit lands on a clip. A body drag moves, a left drag trims, a mid drag fades.
 public enum LanePart

@@ -8,14 +8,14 @@ public sealed record ClipInspectorState
 {
     public ClipInspectorState()
     {
-        Rate = EVRARO.Editing.FrameRate.Default;
+        Rate = AX.Editing.FrameRate.Default;
         Extras = ImmutableArray<EffectSectionView>.Empty;
     }
 
     public static ClipInspectorState Empty { get; } = new();
 
     public int Count { get; init; }
-    public EVRARO.Editing.FrameRate Rate { get; init; }
+    public AX.Editing.FrameRate Rate { get; init; }
     public long Length { get; init; }
     public long At { get; init; }
     public VideoEffectsView Video { get; init; }
@@ -27,8 +27,8 @@ public sealed record ClipInspectorState
 
     public static ClipInspectorState Many(int count) => new() { Count = Math.Max(0, count) };
 
-    public static ClipInspectorState ForVideo(EVRARO.Editing.Transform transform, EVRARO.Editing.Fade fadeIn,
-        EVRARO.Editing.Fade fadeOut, long at, long length, EVRARO.Editing.FrameRate rate) => new()
+    public static ClipInspectorState ForVideo(AX.Editing.Transform transform, AX.Editing.Fade fadeIn,
+        AX.Editing.Fade fadeOut, long at, long length, AX.Editing.FrameRate rate) => new()
     {
         Count = 1,
         Rate = rate,
@@ -37,8 +37,8 @@ public sealed record ClipInspectorState
         Video = VideoEffectsView.From(transform, fadeIn, fadeOut, at, length)
     };
 
-    public static ClipInspectorState ForAudio(double volumeDb, EVRARO.Editing.Fade fadeIn,
-        EVRARO.Editing.Fade fadeOut, long at, long length, EVRARO.Editing.FrameRate rate) => new()
+    public static ClipInspectorState ForAudio(double volumeDb, AX.Editing.Fade fadeIn,
+        AX.Editing.Fade fadeOut, long at, long length, AX.Editing.FrameRate rate) => new()
     {
         Count = 1,
         Rate = rate,

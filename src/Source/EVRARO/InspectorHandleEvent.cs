@@ -1,4 +1,5 @@
 using System.Collections.Immutable;
+using Editing = AX.Editing;
 
 namespace EVRARO;
 

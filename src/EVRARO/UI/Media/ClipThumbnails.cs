@@ -3,7 +3,7 @@ using System.IO;
 using System.Runtime;
 using System.Text;
 using System.Windows.Media.Imaging;
-using EVRARO.Editing;
+using AX.Editing;
 
 namespace EVRARO;
 
