@@ -400,7 +400,7 @@ namespace EVRARO
             {
                 // 높이는 그 위에서 굴릴 때만 바뀐다.
                 var under = LaneUnder(e);
-                if (under is { Kind: TrackKind.Video or TrackKind.Sound })
+                if (under is { Kind: TrackKind.Video or TrackKind.Audio })
                     ResizeLanes(under.Kind, e.Delta > 0 ? 8 : -8);
                 return;
             }

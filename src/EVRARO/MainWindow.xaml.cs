@@ -10,7 +10,6 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Threading;
 using Velopack;
-using AX.Base.CommandPalette;
 using AX.Editing;
 
 namespace EVRARO;

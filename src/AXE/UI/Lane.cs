@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using AX.Editing;
-using AXE.Services;
 
 namespace EVRARO;
 

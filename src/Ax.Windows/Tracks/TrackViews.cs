@@ -17,7 +17,7 @@ namespace EVRARO {
         }
 
         static readonly View[] Table = new View[] {
-            new View(TrackKind.Title,
+            new View(TrackKind.Caption,
                 28,
                 Paint.Solid(0xFF1B1B1Bu),
                 Paint.Solid(0xFF9E3A3Au),

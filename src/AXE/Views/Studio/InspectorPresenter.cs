@@ -479,7 +479,7 @@ public sealed class InspectorPresenter
     {
         TransformProperty.PositionX => "위치 X",
         TransformProperty.PositionY => "위치 Y",
-        TransformProperty.Scale => "크기",
+        TransformProperty.Zoom => "크기",
         TransformProperty.Rotation => "회전",
         _ => "불투명도",
     };
