@@ -5,3 +5,6 @@ public enum EffectPhase { Begin, Update, End, Cancel, Commit }
 
 /// <summary>Where a timeline drag is.</summary>
 public enum GesturePhase { Begin, Update, End, Cancel }
+
+/// <summary>Which part of the viewer's transform box a drag holds.</summary>
+public enum TransformHandlePart { None, Move, Scale, Rotate }
