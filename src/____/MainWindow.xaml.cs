@@ -270,7 +270,7 @@ public sealed partial class MainWindow : Window, IInspectorHost, IMediaHost, IEd
     }
 
     private void OnCaptionLook(object? sender, CaptionLookEventArgs e)
-        => CaptionStep(e.Phase, () => new SetCaptionLook(e.ClipId, e.Look, e.Grip == FrameGrip.Move ? "자막 자리 옮김" : "자막 크기 바꿈"));
+        => CaptionStep(e.Phase, () => new SetCaptionLook(e.ClipId, e.Look, e.Grip == CaptionLayerGrip.Move ? "자막 자리 옮김" : "자막 크기 바꿈"));
 
     private void CaptionStep(EffectPhase phase, Func<EditCommand> command)
     {
