@@ -87,13 +87,13 @@ public static class TimecodePainter
 
     /// Draws the timecode anchored at `anchor`: its top right corner when
     /// `alignRight`, otherwise its top left corner.
-    public static void Paint(DrawingContext dc, string text, TimecodeOptions options, double size, double dpi, Point anchor, bool alignRight)
+    public static void Paint(DrawingContext dc, string text, TimecodeOptions options, double size, double dpi, Point anchor, bool rightAligned = false)
     {
         var alpha = options.Alpha;
         if (alpha < 0.999) dc.PushOpacity(alpha);
         try
         {
-            PaintChip(dc, text, options, size, dpi, anchor, alignRight);
+            PaintChip(dc, text, options, size, dpi, anchor, rightAligned);
         }
         finally
         {

@@ -130,6 +130,17 @@ public sealed class EffectRow : DockPanel
         _diamond.MouseRightButtonUp += OnDiamondMenu;
     }
 
+    /// <summary>키 상태를 보입니다 — ◆는 키가 없으면 비우고, 있으면 채우고(이 자리에 키면 파랗게), ◀ ▶는 그쪽에 키가 있을 때만 켭니다.</summary>
+    public void ShowKey(AnimatedValueView view, bool canKey)
+    {
+        _diamond.Tag = !view.Animated ? null : view.KeyHere ? "key" : "on";
+        _diamond.IsEnabled = canKey;
+        _diamond.ToolTip = !canKey ? "재생헤드가 클립 안에 있어야 키를 다룹니다"
+            : view.Animated ? "키프레임 끄기 · 재생헤드의 값이 남습니다 · 우클릭은 메뉴" : "키프레임 켜기 · 지금 값이 첫 키가 됩니다";
+        _previous.IsEnabled = view.PreviousKey is not null;
+        _next.IsEnabled = view.NextKey is not null;
+    }
+
     /// <summary>◆에 Tag가 있으면 우클릭 메뉴 — 끄기가 이 값의 키를 지웁니다.</summary>
     private void OnDiamondMenu(object sender, MouseButtonEventArgs e)
     {
