@@ -13,6 +13,13 @@ public enum LanePart
 	Out,
 	Link,
 	Fade,
+	None,
+	StartEdge,
+	EndEdge,
+	Key,
+	FadeIn,
+	FadeOut,
+	Volume,
 }
 
 /// A lane clip as the widget renders and hit-tests it. 
