@@ -295,13 +295,13 @@ namespace EVRARO
                 foreach (var clip in track.Clips)
                 {
                     var source = ProjectQueries.SourceOf(project, clip);
-                    if (source != null && source.HasVideo && IsOnline(source)) return source.ResolvedPath;
+                    if (source != null && source.HasVideo && ServingFrom(source)) return source.ResolvedPath;
                 }
             }
-            var first = project.Sources.FirstOrDefault(s => s.HasVideo && IsOnline(s))?.ResolvedPath;
+            var first = project.Sources.FirstOrDefault(s => s.HasVideo && ServingFrom(s))?.ResolvedPath;
             if (first == null)
             {
-                var any = project.Sources.FirstOrDefault(s => IsOnline(s));
+                var any = project.Sources.FirstOrDefault(s => ServingFrom(s));
                 if (any == null) return null;
                 first = any.ResolvedPath;
             }

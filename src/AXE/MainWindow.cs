@@ -261,7 +261,7 @@ public sealed partial class MainWindow : Window, IInspectorHost, IMediaHost, IEd
 
         var timeline = new System.Windows.Controls.MenuItem { Header = m.Text("Timeline") };
         foreach (var kind in TrackKinds.All)
-            m.Command(timeline, $"Add {TrackKinds.Get(kind).BaseName} Track", () => AddTrack(kind), () => CanAddTrack(kind), null, null, null);
+            m.Command(timeline, $"Add {TrackKinds.Get(kind).BaseName} Track", () => AddTrackOf(kind), () => CanAddTrack(kind), null, null, null);
         timeline.Items.Add(new System.Windows.Controls.Separator());
         m.Command(timeline, "Mark In", m.markIn, m.savable, "edit.in", null, null);
         m.Command(timeline, "Mark Out", m.markOut, m.savable, "edit.out", null, null);

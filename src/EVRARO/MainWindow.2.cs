@@ -74,7 +74,7 @@ namespace EVRARO
                 {
                     _pendingSend = null;
                     _pendingOpen = null;
-                    StopPendingTimer();
+                    CancelPendingTimer();
                     return;
                 }
                 if (_busy) return;
@@ -82,7 +82,7 @@ namespace EVRARO
                 var open = _pendingOpen;
                 _pendingSend = null;
                 _pendingOpen = null;
-                StopPendingTimer();
+                CancelPendingTimer();
                 if (paths != null || open != null) Fire(RunPendingAsync(paths, open), "맡아 둔 것을 열지 못했습니다");
             }, Dispatcher);
             _pendingTimer.Start();

@@ -271,7 +271,10 @@ public sealed partial class MainWindow : Window, IInspectorHost, IMediaHost, IEd
 	/// Initializes a new instance of the MainWindow class.
 	/// </summary>
 	public MainWindow() {
+		ComposeLayout();
 		ConnectLayout();
+		_media = CreateMediaBrowser();
+		SetUp();
 	}
 
 	/// <summary>Hooks the window's named parts to their handlers.</summary>

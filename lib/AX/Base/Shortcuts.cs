@@ -29,6 +29,8 @@ public static class Shortcuts
         new("edit.toolSelect", Edit, "선택 도구", "V"),
         new("edit.toolBlade", Edit, "블레이드 도구", "B"),
         new("edit.snap", Edit, "스냅 켜고 끄기", "S"),
+        new("edit.copy", Edit, "클립 복사", "Ctrl+C"),
+        new("edit.paste", Edit, "재생헤드에 붙이기", "Ctrl+V"),
         new("explorer.panel", Panels, "미디어 패널 열고 닫기", "Ctrl+1"),
         new("inspector.panel", Panels, "인스펙터 열고 닫기", "Ctrl+2"),
         new("shot.region", Shot, "영역 캡처", "PrintScreen"),

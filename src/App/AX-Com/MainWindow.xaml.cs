@@ -83,8 +83,8 @@ public sealed partial class MainWindow : Window, IInspectorHost, IMediaHost, IEd
             => RenameTrackAt(kind, index, track, text, shown);
         TrackHeadView head = null!;
         head = new TrackHeadView(kind, EditorTrackSet.Label(kind, index), trackName,
-            track?.Clips.Length ?? 0, enabled: track?.Enabled != false,
-            onRename: track is null ? null : () => Rename(head.NameText, head.Editor.Text)) {
+            track?.Clips.Length ?? 0, on: track?.Enabled != false,
+            toggle: track is null ? null : () => ToggleTrackAt(kind, index, track)) {
             Height = height,
             ToolTip = (index == 0 ? TrackViews.Of(kind).FirstTip
                                   : TrackViews.Of(kind).MoreTip) + " · "
@@ -100,6 +100,39 @@ public sealed partial class MainWindow : Window, IInspectorHost, IMediaHost, IEd
         editor.LostKeyboardFocus += (_, _) => CommitName();
         head.MouseRightButtonUp += (_, _) => ShowTrackMenu(kind, index, head);
         return head;
+
+        // A double click on the name opens the box in its place.
+        void NameClick(object sender, MouseButtonEventArgs e) {
+            if (e.ClickCount < 2 || editing || !name.IsMouseOver) return;
+            e.Handled = true;
+            editing = true;
+            editor.Text = name.Text;
+            name.Visibility = Visibility.Hidden;
+            editor.Visibility = Visibility.Visible;
+            editor.Focus();
+            editor.SelectAll();
+        }
+
+        // Enter keeps the name, Escape leaves it.
+        void EditKey(object sender, KeyEventArgs e) {
+            if (e.Key == Key.Enter) CommitName();
+            else if (e.Key == Key.Escape) Close();
+            else return;
+            e.Handled = true;
+        }
+
+        void CommitName() {
+            if (!editing) return;
+            var text = editor.Text.Trim();
+            Close();
+            if (text.Length > 0 && text != name.Text) Rename(name, text);
+        }
+
+        void Close() {
+            editing = false;
+            editor.Visibility = Visibility.Collapsed;
+            name.Visibility = Visibility.Visible;
+        }
     }
 
     // From the menus. A failed save leaves the rows and says so.
