@@ -8,6 +8,11 @@ namespace EVRARO;
 public sealed class EditorSettingsHost : CommonSettingsHost
 {
     MainWindow _window;
+    public EditorSettingsHost(MainWindow window, CommonSettings common, Func<HotkeyRelay?> relay) : base(common, relay)
+    {
+        _window = window;
+        About = new SettingsAbout("AXE", () => AppUpdate.Status);
+    }
     static readonly IReadOnlyList<ShortcutDef> Rows = Shortcuts.All.Where(s => s.Group is "편집 창" or "미디어 목록" or "창 전환" or "LIST EXPLORER").ToArray();
     public override SettingsAbout About { get; }
     public override IReadOnlyList<ShortcutDef> ShortcutRows => Rows;

@@ -11,7 +11,7 @@ public static class CrashGuard
     /// <summary>A line for the user after something went wrong.</summary>
     public static event Action<string>? Notice;
 
-    static string LogPath => Path.Combine(SettingsFolder.Default, "ax-crash.log");
+    public static string LogPath => Path.Combine(SettingsFolder.Default, "ax-crash.log");
 
     /// <summary>Appends the failure to the log; never throws. The log starts over past 1 MB.</summary>
     public static void Log(string what, Exception ex)
