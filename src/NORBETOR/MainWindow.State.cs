@@ -71,14 +71,14 @@ public sealed partial class MainWindow
         }
     }
 
-    /// <summary>파일 이름 앞 글자를 바꾼다 — 못 바꾸면 그 까닭, 바꿨으면 null.</summary>
-    public string? SetFilePrefix(string value)
+    /// <summary>파일 이름 앞 글자를 바꾼다 — 보일 한 줄(바꿨거나, 왜 못 바꿨는지).</summary>
+    public string SetFilePrefix(string value)
     {
         if (!UserSettings.TryCleanPrefix(value, out var prefix)) return "파일 이름 앞에 쓸 수 없는 글자가 있습니다";
         try { _settings.SetFilePrefix(prefix); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return "저장하지 못했습니다 · " + ex.Message; }
         RefreshExportName();
-        return null;
+        return "파일 이름 앞 글자 · " + prefix;
     }
 
     /// <summary>창을 차린다 — 생성자가 부른다(`_media`는 생성자만 채운다).</summary>

@@ -196,3 +196,23 @@ public class ExportTests
         public void Report(double value) => stop.Cancel();
     }
 }
+
+public class ExportEtaTests
+{
+    [Fact]
+    public void The_time_left_waits_for_a_start_and_steadies()
+    {
+        var eta = new ExportEta();
+        Assert.Equal("준비 중…", eta.Label);
+        eta.Report(0.01, 0.5);
+        Assert.Equal("1%", eta.Label);
+        eta.Report(0.25, 10);
+        Assert.Equal("25% · 30초 남음", eta.Label);
+        eta.Report(0.5, 10);
+        Assert.Equal("50% · 25초 남음", eta.Label);
+        eta.Report(1, 40);
+        Assert.Equal((1d, "100%"), (eta.Fraction!.Value, eta.Label));
+        eta.Reset();
+        Assert.Null(eta.Fraction);
+    }
+}
