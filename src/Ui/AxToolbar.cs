@@ -161,4 +161,7 @@ public sealed class SendPanes(AxToolbar toolbar)
         };
         return this;
     }
+
+    /// <summary>A drag that began in the window has ended, dropped or called off: every tool lights again.</summary>
+    public void DragEnded() => toolbar.Light(null);
 }

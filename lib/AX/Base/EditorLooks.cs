@@ -61,9 +61,9 @@ public static class MediaViews
     public static IReadOnlyList<string> Kinds { get; } = ["video", "image"];
 
     /// <summary>The list's columns, by key.</summary>
-    public static IReadOnlyList<string> Columns { get; } = ["name", "date", "length", "size", "fps", "codec", "bytes", "path"];
+    public static IReadOnlyList<string> Columns { get; } = ["name", "date", "size", "length", "resolution", "format"];
 
-    public static IReadOnlyList<string> DefaultHiddenColumns { get; } = ["fps", "codec", "path"];
+    public static IReadOnlyList<string> DefaultHiddenColumns { get; } = ["format"];
 
     /// <summary>A tile width in 80-320; a non-finite one reads as 120.</summary>
     public static double CleanTileWidth(double width) => double.IsFinite(width) ? Math.Clamp(width, 80, 320) : 120;
