@@ -273,9 +273,9 @@ public sealed partial class MainWindow : Window, IInspectorHost, IMediaHost, IEd
             range,
             whole,
             "",
-            audio: audio,
-            crop: crop,
-            burn: ExportCaptionBurn.IsChecked == true,
+            mute: audio,
+            area: crop,
+            burnCaptions: ExportCaptionBurn.IsChecked == true,
             captionTrack: ExportCaptionTrack.IsChecked == true,
             format: format);
         var plan = SavePlanner.Plan(request, true);

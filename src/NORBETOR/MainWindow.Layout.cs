@@ -408,7 +408,8 @@ public sealed partial class MainWindow {
 			(ExportCaptionTrack, "자막 트랙", "켜고 끄는 자막 트랙으로 (다시 굽지 않음)"), (ExportCaptionBurn, "굽기", "자막을 화면에 구워 넣기") })
 			(choice.Content, choice.ToolTip, choice.Style) = (words, tip, S("ExportSegment"));
 		ExportRangeOnly.IsChecked = ExportCaptionBurn.IsChecked = ExportTimecode.IsChecked = true;
-		(ExportAudio.Content, ExportTimecode.Content, ExportCrop.Content) = ("소리 빼기", "타임코드 넣기", "크롭 영역만");
+		(ExportAudio.Content, ExportTimecode.Content, ExportCrop.Content) = ("소리 넣기", "타임코드 넣기", "크롭 영역만");
+		ExportAudio.IsChecked = true;
 		Small(ExportFastText, "", Plates.Good).Visibility = Gone;
 		(ExportFastText.TextWrapping, ExportFastText.Margin) = (TextWrapping.Wrap, new(0, 6, 0, 0));
 		(ExportWarnTitle.Foreground, ExportWarnTitle.FontWeight, ExportWarnTitle.TextWrapping) = (bright, FontWeights.SemiBold, TextWrapping.Wrap);

@@ -21,6 +21,8 @@ public sealed partial class MainWindow
     private readonly List<ClipLane> _lanes = [];
     private readonly Dictionary<TrackKind, double> _laneHeights = [];
     private readonly TimelinePresenter _timeline = new();
+    /// <summary>더한 패널이 탭을 단 칸들.</summary>
+    private IReadOnlyDictionary<EditorSlot, PanelSlot> PanelSlots = new Dictionary<EditorSlot, PanelSlot>();
     private EditorTrackSet? _tracks;
     /// <summary>트랙 머리가 그려진 모양 — 종류·이름·켜짐이 바뀌면 머리를 다시 짓는다.</summary>
     private string _layout = "";
@@ -113,7 +115,10 @@ public sealed partial class MainWindow
         Playhead.ValueChanged += (_, e) => _inspector?.PlayheadMoved(e.NewValue);
         Ruler.MarkDragged += OnRulerMarkDragged;
         Ruler.SeekRequested += (_, seconds) => SeekTo(seconds);
-        CropArea.Picked += OnCropPicked;
+        CropArea.RegionPicked += OnCropPicked;
+        CropArea.CropRequested += (_, _) => OnCropApplyClick(this, new RoutedEventArgs());
+        CropArea.ManualEntryRequested += (_, _) => ShowCropInput();
+        CropArea.SelectionChanged += (_, _) => UpdateCropButton();
         PreviewKeyDown += OnEditKeyDown;
         LoadTimecode();
         InitTools();

@@ -173,13 +173,13 @@ public sealed partial class MainWindow : Window, IInspectorHost, IMediaHost, IEd
         }
 
         string oldFolder = OutputDirectory;
-        var hold = BeforeFileMove(oldFolder, move: true);
+        var hold = BeforeFileMove(oldFolder, isFolder: true);
         if (hold.Cancelled) return null;
         var result = StorageMove.AskAndMove(owner, oldFolder, folder, "녹화 · 영상");
         try { _settings.SetOutputDirectory(folder); }
         catch (Exception ex)
         {
-            AfterFileMove(hold, oldFolder, folder, move: true, false, null);
+            AfterFileMove(hold, oldFolder, folder, isFolder: true, false, null);
             return "저장 폴더를 사용할 수 없습니다 · " + ex.Message;
         }
         FollowOutputMove(hold, oldFolder, folder, result);

@@ -221,7 +221,7 @@ public sealed partial class MainWindow : Window, IInspectorHost, IMediaHost, IEd
                          (k, "Add " + TrackKinds.Get(k).BaseName + " Track"))) {
             var limit = project is null ? _tracks!.Names(what).Length
                                         : project.TracksOf(what).Length;
-            menu.Items.Add(IconMenuItem(label, "Icon.Plus", null, implemented: limit < 8,
+            menu.Items.Add(IconMenuItem(label, "Icon.Plus", null, enabled: limit < 8,
                 () => AddTrackOf(what)));
         }
         if (kind is not { } of) return;
@@ -349,7 +349,7 @@ public sealed partial class MainWindow : Window, IInspectorHost, IMediaHost, IEd
 
     void ApplyView() {
         ViewerStage.RenderTransform = _viewZoom == 1 && _viewX == 0 && _viewY == 0
-            ? Transform.Identity
+            ? System.Windows.Media.Transform.Identity
             : new MatrixTransform(_viewZoom, 0, 0, _viewZoom, _viewX, _viewY);
         UpdateViewerScaleText();
     }
