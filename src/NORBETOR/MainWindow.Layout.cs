@@ -215,7 +215,7 @@ public sealed partial class MainWindow {
 			Style = S("MenuPlate"), Padding = new(10, 6, 10, 6), Child = Fill(new StackPanel(), ColumnDate, ColumnSize, ColumnLength, ColumnResolution, ColumnFormat),
 		};
 		Btn(ColumnFilterButton, "열 ▾", "보일 열 고르기").Padding = new(6, 0, 6, 0);
-		Plate(MediaColumnsHeader, Plates.Head, new(0, 0, 0, 1), Fill(new DockPanel(), Docked(ColumnFilterButton, Dock.Right), ColumnFilterPopup, Say("이름")));
+		Plate(MediaColumnsHeader, Plates.Head, new(0, 0, 0, 1));   // the media browser puts its column titles and the filter button in it
 		(MediaColumnsHeader.Visibility, MediaColumnsHeader.Padding) = (Gone, new(6, 2, 4, 2));   // the columns view shows it
 		(RecentFiles.Background, RecentFiles.BorderThickness, RecentFiles.Foreground) = (Brushes.Transparent, new(0), text);
 		ScrollViewer.SetHorizontalScrollBarVisibility(RecentFiles, ScrollBarVisibility.Disabled);   // tiles wrap at the panel's width
