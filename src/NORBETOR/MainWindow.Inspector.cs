@@ -288,6 +288,7 @@ public sealed partial class MainWindow
         if (_edit is not { } edit) return;
         var sequence = edit.Project.Sequence;
         var canvas = PreviewResolutions.CanvasFor(sequence.Width, sequence.Height, PreviewDivisor(sequence));
+        (CacheView.Width, CacheView.Height) = (sequence.Width, sequence.Height);
         UpdateViewerScaleText();
         if (_appliedCanvas == canvas) return;
         _appliedCanvas = canvas;

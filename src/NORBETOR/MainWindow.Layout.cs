@@ -233,8 +233,9 @@ public sealed partial class MainWindow {
 		EditorPane.RowDefinitions.Add(new() { Height = GridLength.Auto });
 		TimelineRow.Height = new(AutoTimelineTracks);
 		EditorPane.RowDefinitions.Add(TimelineRow);
-		(EditorPane.AllowDrop, EditorPane.Background, CacheView.Stretch) = (true, Plates.Window, Stretch.Uniform);
-		Fill(ViewerStage, CacheView, CropArea, TransformArea, CaptionArea, TimecodeArea);
+		(EditorPane.AllowDrop, EditorPane.Background, CacheView.Stretch) = (true, Plates.Window, Stretch.Fill);
+		// The canvas may not have the sequence's shape: the picture is drawn at the sequence's size, fitted as the layers above fit it.
+		Fill(ViewerStage, new Viewbox { Stretch = Stretch.Uniform, Child = CacheView }, CropArea, TransformArea, CaptionArea, TimecodeArea);
 		(ViewerFrame.Background, ViewerFrame.Margin, ViewerFrame.ClipToBounds, ViewerFrame.Child) = (Plates.Viewer, new(0, 6, 0, 0), true, ViewerStage);
 
 		// ── Timeline toolbar: tools | transport | playback, scale and caption files; its top edge drags the timeline's height.
