@@ -262,6 +262,7 @@ public sealed partial class MainWindow
     /// <summary>크롭 칸의 글과 단추 — 영역이 있어야 자르고 지운다.</summary>
     private void UpdateCropButton()
     {
+        ShowCropRegion();   // the viewer shows this project's region, not the one of the project before
         var region = _edit?.Project.Output.Region;
         var crop = ExportCropArea();
         CropInfoText.Text = region is { } r ? $"{r.Width} × {r.Height} · 위치 {r.X}, {r.Y}" + (crop is null ? " · 너무 작습니다" : "")

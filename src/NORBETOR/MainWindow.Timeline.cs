@@ -80,7 +80,7 @@ public sealed partial class MainWindow
         _inspector?.ProjectChanged(change);
         if (before.Marks != after.Marks || oldSeconds != newSeconds) ShowMarks(false);
         if (before.Output != after.Output) { ShowCropRegion(); UpdateCropButton(); }
-        if (before.Sources != after.Sources) EnsureFirstVideo();
+        if (before.Sources != after.Sources) { EnsureFirstVideo(); DescribeProject(); }
         _engine?.SetProject(after, edit.InGesture);
         if (_engine is { IsPlaying: false }) PresentFrame();
         UpdatePlayRange();
@@ -106,6 +106,7 @@ public sealed partial class MainWindow
         var any = false;
         foreach (var lane in _lanes) any |= lane.Cancel();
         any |= Ruler.Cancel();
+        any |= CaptionArea.CancelDrag();
         if (_edit is { InGesture: true } edit) { edit.FinishGesture(false); any = true; }
         PeekPreview(null);
         return any;

@@ -134,6 +134,18 @@ public class ExportTests
     }
 
     [Fact]
+    public async Task A_positive_y_moves_the_picture_up_as_the_inspector_says()
+    {
+        using var folder = new TempFolder();
+        var s = await SessionAsync(await GreyAsync(folder));
+        s.Do(new SetTransformValue(Id(s, TrackKind.Video), TransformProperty.PositionY, 60, null));
+        var request = Request(s, 0, 15, Path.Combine(folder.Path, "up.mp4"));
+        await ClipExporter.RunAsync(request, null, CancellationToken.None);
+        Assert.InRange(await LumaAsync(request.Output, 0.2, "320:40:0:0"), 100, 150);   // grey to the top
+        Assert.True(await LumaAsync(request.Output, 0.2, "320:40:0:196") < 20);         // the canvas below it
+    }
+
+    [Fact]
     public async Task A_crop_with_timecode_and_no_sound_encodes_the_region_smaller()
     {
         using var folder = new TempFolder();

@@ -190,10 +190,10 @@ public sealed class RenderCompiler
             chain.Add($"setpts=PTS+{start - request.From}*{rate.Den}/{rate.Num}/TB");
             if (!transform.Zoom.IsAnimated && !transform.PositionX.IsAnimated && !transform.PositionY.IsAnimated)
                 return (string.Join(",", chain), N(Math.Round((width - w) / 2.0 + transform.PositionX.Value * kx)),
-                    N(Math.Round((height - h) / 2.0 + transform.PositionY.Value * ky)) + ":eval=init");
+                    N(Math.Round((height - h) / 2.0 - transform.PositionY.Value * ky)) + ":eval=init");
             var zoom = Anim(transform.Zoom, placed);
             return (string.Join(",", chain), $"({width}-{N(fw)}*{zoom})/2+({Anim(transform.PositionX, placed)})*{N(kx)}",
-                $"({height}-{N(fh)}*{zoom})/2+({Anim(transform.PositionY, placed)})*{N(ky)}:eval=frame");
+                $"({height}-{N(fh)}*{zoom})/2-({Anim(transform.PositionY, placed)})*{N(ky)}:eval=frame");
         }
     }
 

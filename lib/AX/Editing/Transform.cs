@@ -33,7 +33,7 @@ public sealed record AnimatedValue(double Value)
         : this with { Keys = [.. Keys.Where(k => k.At != frame).Append(new Keyframe(frame, value)).OrderBy(k => k.At)] };
 }
 
-/// <summary>A video clip's place in the picture: offset from the centre in sequence pixels, zoom (1 fits the sequence), rotation
+/// <summary>A video clip's place in the picture: offset from the centre in sequence pixels (right and up are +), zoom (1 fits the sequence), rotation
 /// in degrees clockwise, opacity 0–1.</summary>
 public sealed record Transform(AnimatedValue PositionX, AnimatedValue PositionY, AnimatedValue Zoom, AnimatedValue Rotation, AnimatedValue Opacity)
 {

@@ -81,7 +81,7 @@ namespace EVRARO {
         /// <summary>화면의 화소 하나가 시퀀스의 몇 화소인지의 역수 — 시퀀스를 가운데 맞춤으로 채운 비율</summary>
         double Fit => Math.Min(ActualWidth / _sequenceWidth, ActualHeight / _sequenceHeight);
 
-        /// <summary>값으로 본 클립의 상자. 배율 1이면 원본이 시퀀스에 맞춰 들어가고, 위치는 가운데에서 떨어진 시퀀스 화소.</summary>
+        /// <summary>값으로 본 클립의 상자. 배율 1이면 원본이 시퀀스에 맞춰 들어가고, 위치는 가운데에서 떨어진 시퀀스 화소(위가 +).</summary>
         TransformBox? BoxOf(TransformValues values) {
             if (_sequenceWidth < 1 || _sequenceHeight < 1 || _sourceWidth < 1 || _sourceHeight < 1
                 || ActualWidth < 4 || ActualHeight < 4) return null;
@@ -89,7 +89,7 @@ namespace EVRARO {
             var left = (ActualWidth - _sequenceWidth * fit) / 2;
             var top = (ActualHeight - _sequenceHeight * fit) / 2;
             var scale = Math.Min((double)_sequenceWidth / _sourceWidth, (double)_sequenceHeight / _sourceHeight) * values.Zoom * fit;
-            var center = new Point(left + (_sequenceWidth / 2.0 + values.PositionX) * fit, top + (_sequenceHeight / 2.0 + values.PositionY) * fit);
+            var center = new Point(left + (_sequenceWidth / 2.0 + values.PositionX) * fit, top + (_sequenceHeight / 2.0 - values.PositionY) * fit);
             return new TransformBox(center, _sourceWidth * scale, _sourceHeight * scale, values.Rotation);
         }
 
@@ -167,7 +167,7 @@ namespace EVRARO {
                     var moved = (point - _from) / Fit;
                     return _pressed with {
                         PositionX = TransformGeometry.Clean(TransformProperty.PositionX, _pressed.PositionX + moved.X),
-                        PositionY = TransformGeometry.Clean(TransformProperty.PositionY, _pressed.PositionY + moved.Y),
+                        PositionY = TransformGeometry.Clean(TransformProperty.PositionY, _pressed.PositionY - moved.Y),
                     };
                 case TransformHandlePart.Scale:
                     var ratio = (point - center).Length / Math.Max(1, (_from - center).Length);
