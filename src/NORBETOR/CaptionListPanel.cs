@@ -12,7 +12,7 @@ public sealed class CaptionListPanel : IEditorPanel
 
     public FrameworkElement Create(IEditorPanelHost host)
     {
-        var list = new ListBox { Background = System.Windows.Media.Brushes.Transparent, BorderThickness = new Thickness(0) };
+        var list = new ListBox { Background = System.Windows.Media.Brushes.Transparent, BorderThickness = new Thickness(0), Foreground = (System.Windows.Media.Brush)Application.Current.FindResource("TextBrush") };
         void Fill()
         {
             list.Items.Clear();

@@ -113,7 +113,7 @@ public sealed partial class MainWindow {
 		}
 
 		// The window: no system frame; the chrome gives the resize borders, the title bar drags (OnWindowPreviewMouseLeftButtonDown).
-		(Title, Width, Height, MinWidth, MinHeight) = ("AXE", 1440, 900, TopBarFloor, 480);
+		(Title, Width, Height, MinWidth, MinHeight) = ("AXE", Math.Min(1440, SystemParameters.WorkArea.Width), Math.Min(900, SystemParameters.WorkArea.Height), TopBarFloor, 480);
 		(WindowStartupLocation, WindowStyle, Background, Foreground, UseLayoutRounding) = (WindowStartupLocation.CenterScreen, WindowStyle.None, Plates.Window, text, true);
 		WindowChrome.SetWindowChrome(this, new WindowChrome {
 			CaptionHeight = 0, ResizeBorderThickness = new(6), GlassFrameThickness = new(0), CornerRadius = new(0), UseAeroCaptionButtons = false,
@@ -209,6 +209,7 @@ public sealed partial class MainWindow {
 		BinCrumbs.ItemsPanel = new ItemsPanelTemplate(crumbs);
 		Small(PickCountText, "").Margin = new(6, 0, 0, 0);
 		(ColumnDate.Content, ColumnSize.Content, ColumnLength.Content, ColumnResolution.Content, ColumnFormat.Content) = ("날짜", "크기", "길이", "해상도", "형식");
+		foreach (var box in new[] { ColumnDate, ColumnSize, ColumnLength, ColumnResolution, ColumnFormat }) box.Foreground = text;   // the popup is outside the window's looks
 		(ColumnFilterPopup.PlacementTarget, ColumnFilterPopup.Placement, ColumnFilterPopup.StaysOpen, ColumnFilterPopup.AllowsTransparency) =
 			(ColumnFilterButton, PlacementMode.Bottom, false, true);
 		ColumnFilterPopup.Child = new Border {
@@ -236,6 +237,7 @@ public sealed partial class MainWindow {
 		(EditorPane.AllowDrop, EditorPane.Background, CacheView.Stretch) = (true, Plates.Window, Stretch.Fill);
 		// The canvas may not have the sequence's shape: the picture is drawn at the sequence's size, fitted as the layers above fit it.
 		Fill(ViewerStage, new Viewbox { Stretch = Stretch.Uniform, Child = CacheView }, CropArea, TransformArea, CaptionArea, TimecodeArea);
+		CropArea.IsHitTestVisible = false;   // it takes the mouse only while the crop section is open (OnSectionToggled)
 		(ViewerFrame.Background, ViewerFrame.Margin, ViewerFrame.ClipToBounds, ViewerFrame.Child) = (Plates.Viewer, new(0, 6, 0, 0), true, ViewerStage);
 
 		// ── Timeline toolbar: tools | transport | playback, scale and caption files; its top edge drags the timeline's height.

@@ -98,7 +98,7 @@ public sealed partial class MainWindow : Window, IInspectorHost, IMediaHost, IEd
         head.MouseLeftButtonDown += NameClick;
         editor.KeyDown += EditKey;
         editor.LostKeyboardFocus += (_, _) => CommitName();
-        head.MouseRightButtonUp += (_, _) => ShowTrackMenu(kind, index, head);
+        head.MouseRightButtonUp += (_, e) => { e.Handled = true; ShowTrackMenu(kind, index, head); };
         return head;
 
         // A double click on the name opens the box in its place.
