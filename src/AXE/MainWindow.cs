@@ -185,6 +185,7 @@ public sealed partial class MainWindow : Window, IInspectorHost, IMediaHost, IEd
         }
         if (use.Touches)
         {
+            if (gone && _edit is { } edit) RelocateInside(edit, path => !File.Exists(path), path => path);   // 지운 원본은 빨간 클립으로
             RestoreAfterFiles();
             RedrawLanes();
         }

@@ -115,7 +115,6 @@ public sealed partial class MainWindow
         Playhead.ValueChanged += (_, e) => _inspector?.PlayheadMoved(e.NewValue);
         Ruler.MarkDragged += OnRulerMarkDragged;
         Ruler.SeekRequested += (_, seconds) => SeekTo(seconds);
-        CropArea.IsHitTestVisible = false;   // the crop section opens closed: no region is drawn on the viewer until it is open
         CropArea.RegionPicked += OnCropPicked;
         CropArea.CropRequested += (_, _) => OnCropApplyClick(this, new RoutedEventArgs());
         CropArea.ManualEntryRequested += (_, _) => ShowCropInput();

@@ -75,7 +75,7 @@ public sealed partial class MainWindow
         }
         if (LayoutOf(after) != _layout) BuildTracks();
         else RefreshLanes(scroll: false);
-        ShowViewerCaptions();
+        if (CaptionsDiffer(before, after) || before.Sequence != after.Sequence) ShowCaptions();
         if (before.CaptionFont != after.CaptionFont) CaptionArea.Font = CaptionFontNow;
         _inspector?.ProjectChanged(change);
         if (before.Marks != after.Marks || oldSeconds != newSeconds) ShowMarks(false);
@@ -145,7 +145,7 @@ public sealed partial class MainWindow
         Ruler.Duration = Playhead.Maximum;
         CountTrackClips(project);
         if (!scroll || TrackStack.Width is not > 0) return;
-        var x = Playhead.Value / Math.Max(1e-9, Playhead.Maximum) * TrackStack.Width;
+        var x = LaneAxis.Of(TrackStack.Width, Ruler.AxisWidth, Playhead.Maximum, Rate).XOfSeconds(Playhead.Value);
         if (x < TrackScroller.HorizontalOffset || x > TrackScroller.HorizontalOffset + TrackScroller.ViewportWidth)
             TrackScroller.ScrollToHorizontalOffset(Math.Max(0, x - TrackScroller.ViewportWidth / 2));
     }
