@@ -15,17 +15,12 @@ public sealed partial class MainWindow
         /// <summary>항목 하나 — 메뉴가 열릴 때마다 켜짐과 체크를 다시 본다.</summary>
         public void Command(MenuItem parent, string label, Action run, Func<bool> enabled, string? shortcut, Func<bool>? isChecked, string? gesture)
         {
-            var item = new MenuItem
-            {
-                Header = label,
-                InputGestureText = shortcut is null ? gesture ?? "" : w.ShortcutFor(shortcut),
-                IsCheckable = false,
-            };
+            var item = new MenuItem { Header = label };
             void Sync()
             {
                 item.IsEnabled = enabled();
                 if (isChecked is not null) item.IsChecked = isChecked();
-                if (shortcut is not null) item.InputGestureText = w.ShortcutFor(shortcut);
+                item.InputGestureText = shortcut is null ? gesture ?? "" : w.ShortcutFor(shortcut);
             }
             Sync();
             parent.SubmenuOpened += (_, _) => Sync();

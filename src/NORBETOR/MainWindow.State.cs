@@ -230,10 +230,11 @@ public sealed partial class MainWindow
         if (dialog.ShowDialog(this) != true) return;
         if (_edit is null) { Fire(LoadVideoAsync(dialog.FileName), "파일 열기 실패"); return; }
         Fire(AppendAllAsync(dialog.FileNames), "미디어를 넣지 못했습니다");
+    }
 
-        async Task AppendAllAsync(string[] paths)
-        {
-            foreach (var path in paths) await AppendMediaAsync(path);
-        }
+    /// <summary>여러 미디어를 차례로 맨 뒤에 붙인다.</summary>
+    private async Task AppendAllAsync(IEnumerable<string> paths)
+    {
+        foreach (var path in paths) await AppendMediaAsync(path);
     }
 }

@@ -168,7 +168,7 @@ public sealed partial class MainWindow
     private void OnLanePicked(object? sender, LaneSelectEventArgs e)
     {
         if (_edit is not { } edit) return;
-        var ids = e.IgnoreLinks || _linksOff ? e.Ids.ToHashSet() : Partners(edit.Project, e.Ids);
+        var ids = edit.Project.WithLinks(e.Ids, !e.IgnoreLinks && !_linksOff);
         switch (e.Mode)
         {
             case LaneSelect.Replace: _picked.Clear(); _picked.UnionWith(ids); break;
@@ -181,15 +181,6 @@ public sealed partial class MainWindow
         PicksChanged();
         RefreshLanes(scroll: false);
         ShowEffects();
-    }
-
-    /// <summary>고른 클립과 링크로 묶인 짝.</summary>
-    private static HashSet<string> Partners(Project project, IEnumerable<string> ids)
-    {
-        var set = ids.ToHashSet();
-        var links = set.Select(project.FindClip).OfType<MediaClip>().Select(c => c.LinkId).OfType<string>().ToHashSet();
-        set.UnionWith(project.AllClips().Select(h => h.Clip).OfType<MediaClip>().Where(c => c.LinkId is { } l && links.Contains(l)).Select(c => c.Id));
-        return set;
     }
 
     private void OnLaneMove(object? sender, ClipMoveEventArgs e)
@@ -221,7 +212,7 @@ public sealed partial class MainWindow
         if (!_picked.Contains(e.ClipId))
         {
             _picked.Clear();
-            _picked.UnionWith(_linksOff ? [e.ClipId] : Partners(edit.Project, [e.ClipId]));
+            _picked.UnionWith(edit.Project.WithLinks([e.ClipId], !_linksOff));
             PicksChanged();
             RefreshLanes(scroll: false);
             ShowEffects();
@@ -446,12 +437,7 @@ public sealed partial class MainWindow
         if (_edit is null || paths.Count == 1 && MediaFolders.IsProject(paths[0]))
             Fire(paths.Count == 1 ? LoadVideoAsync(paths[0]) : host.NewProjectAsync([.. paths]), "파일 열기 실패");
         else
-            Fire(AppendAllAsync(), "미디어를 넣지 못했습니다");
-
-        async Task AppendAllAsync()
-        {
-            foreach (var path in paths) await AppendMediaAsync(path);
-        }
+            Fire(AppendAllAsync(paths), "미디어를 넣지 못했습니다");
     }
 
     /// <summary>타임라인 위로 끌어 온 미디어 — 놓일 자리를 재고, 빈 자리가 아니면 까닭을 보인다.</summary>
@@ -459,9 +445,9 @@ public sealed partial class MainWindow
     {
         e.Handled = true;
         MoveDragGhost(e);
-        if (_edit is not { } edit || DroppedFile(e) is not { } path || !InsertMedia.CanInsert(path))
+        if (_edit is not { } edit || DropPath(e) is not { } path || !InsertMedia.CanInsert(path))
         {
-            e.Effects = _edit is null && DroppedFile(e) is { } open && MediaFolders.IsEditable(open) ? DragDropEffects.Copy : DragDropEffects.None;
+            e.Effects = _edit is null && DropPath(e) is { } open && MediaFolders.IsEditable(open) ? DragDropEffects.Copy : DragDropEffects.None;
             return;
         }
         var lane = TrackAt(e.GetPosition(TrackStack).Y) ?? _lanes.FirstOrDefault(l => l.Kind == TrackKind.Video);
@@ -477,19 +463,25 @@ public sealed partial class MainWindow
         PeekPreview(Rate.ToSeconds(place.Start));
     }
 
+    /// <summary>읽으러 보낸 파일 — 끄는 동안 한 번만 읽는다.</summary>
+    private string? _probing;
+
     /// <summary>놓일 자리 — 읽어 둔 길이로 재고, 아직 모르면 읽으러 보낸다.</summary>
     private DropPlace DropPlaceOf(Project project, string path, long at)
     {
         if (!SamePath(_probeSeen.Path, path))
         {
-            Fire(ProbeAsync(path), "미디어를 읽지 못했습니다");
+            if (!SamePath(_probing, path)) { _probing = path; Fire(ProbeAsync(path), "미디어를 읽지 못했습니다"); }
             return new DropPlace(at, 1, null);
         }
         var probe = _probeSeen.Report;
         var result = new InsertClip(path, probe, at).Apply(project);
-        var length = Math.Max(1, project.Sequence.FrameRate.RoundFrames(probe.IsStill ? InsertMedia.StillSeconds : probe.Duration));
+        var length = result.Project.AddedClipIds(project).Select(id => result.Project.FindClip(id)!.Length).DefaultIfEmpty(1).Max();
         return new DropPlace(at, length, result.Refusal);
     }
+
+    /// <summary>끌어 온 것 — 미디어 패널에서 끈 그 줄, 아니면 떨군 첫 파일.</summary>
+    private string? DropPath(DragEventArgs e) => DraggedItem(e) ?? DroppedFile(e);
 
     private void OnTrackDragLeave(object sender, DragEventArgs e)
     {
@@ -504,7 +496,7 @@ public sealed partial class MainWindow
         PeekPreview(null);
         var memo = _dropMemo;
         _dropMemo = default;
-        if (DroppedFile(e) is not { } path) return;
+        if (DropPath(e) is not { } path) return;
         if (_edit is null) { Fire(LoadVideoAsync(path), "파일 열기 실패"); return; }
         var at = memo.Path == path ? memo.Place.Start : ProjectQueries.SequenceLength(_edit.Project);
         Fire(DropAsync(), "미디어를 넣지 못했습니다");

@@ -42,17 +42,11 @@ public static class CaptionStyle
 public static class SlowSave
 {
     public static bool Confirm(Window owner, string why, double seconds, string codec) =>
-        AxMessage.Confirm(owner, "다시 구워 저장할까요?", $"그대로 저장할 수 없어 영상을 다시 굽습니다 · 예상 {Time(seconds)}", "다시 굽기",
+        AxMessage.Confirm(owner, "다시 구워 저장할까요?", $"그대로 저장할 수 없어 영상을 다시 굽습니다 · 예상 {SavePlanner.TimeText(seconds)}", "다시 굽기",
             icon: AxMessageIcon.Warning, subject: "까닭: " + why,
             detail: "코덱: " + (EncodingProfile.Codecs.FirstOrDefault(c => c.Id == codec)?.Label ?? codec));
 
     public static bool ConfirmPartial(Window owner, string why, double seconds) =>
-        AxMessage.Confirm(owner, "자막 구간만 다시 구울까요?", $"자막이 있는 구간만 다시 굽고 나머지는 그대로 둡니다 · 예상 {Time(seconds)}", "굽기",
+        AxMessage.Confirm(owner, "자막 구간만 다시 구울까요?", $"자막이 있는 구간만 다시 굽고 나머지는 그대로 둡니다 · 예상 {SavePlanner.TimeText(seconds)}", "굽기",
             subject: "까닭: " + why);
-
-    static string Time(double seconds) =>
-        !double.IsFinite(seconds) || seconds <= 0 ? "알 수 없음"
-        : seconds < 60 ? $"{Math.Ceiling(seconds):0}초"
-        : Math.Ceiling(seconds / 60) is var minutes && minutes < 60 ? $"{minutes:0}분"
-        : $"{Math.Floor(minutes / 60):0}시간 {minutes % 60:0}분";
 }

@@ -21,6 +21,7 @@ public sealed class EditSession
     readonly List<Step> _redo = [];
     Project _saved;
     Project? _gestureStart;
+    EditCommand? _pending;
     string? _lastMerge;
 
     EditSession(Project project, string? filePath, string? firstVideo, ImmutableArray<string> notices = default)
@@ -169,8 +170,6 @@ public sealed class EditSession
         _pending = result.Refused ? _pending : command;
         return result;
     }
-
-    EditCommand? _pending;
 
     /// <summary>Ends the drag: as one undo step, or back to where it began.</summary>
     public void FinishGesture(bool commit)

@@ -36,17 +36,6 @@ static class Edits
         return Done(changed.Equals(clip) ? project : Map(project, c => c.Id == id ? changed : c));
     }
 
-    /// <summary>The clips named and, when <paramref name="linked"/>, every clip linked to one of them.</summary>
-    public static HashSet<string> WithLinks(Project project, IEnumerable<string> ids, bool linked)
-    {
-        var set = ids.ToHashSet();
-        if (!linked) return set;
-        var media = project.AllClips().Select(h => h.Clip).OfType<MediaClip>().ToList();
-        var links = media.Where(c => c.LinkId is not null && set.Contains(c.Id)).Select(c => c.LinkId).ToHashSet();
-        set.UnionWith(media.Where(c => c.LinkId is not null && links.Contains(c.LinkId)).Select(c => c.Id));
-        return set;
-    }
-
     /// <summary>The clip with its start at <paramref name="start"/> and its end kept: a media clip's In slides along (a still's
     /// stays) and its keys shift back, so every frame keeps its picture.</summary>
     public static Clip StartAt(Project project, Clip clip, long start)

@@ -82,6 +82,17 @@ public static class ProjectQueries
     public static ImmutableArray<MediaSource> OfflineSources(this Project project, long from, long to, bool enabledOnly) =>
         [.. ClipsIn(project, from, to, enabledOnly).Select(h => SourceOf(project, h.Clip)).OfType<MediaSource>().Where(s => s.IsOffline).Distinct()];
 
+    /// <summary>The clips named and, when <paramref name="linked"/>, every clip linked to one of them.</summary>
+    public static HashSet<string> WithLinks(this Project project, IEnumerable<string> ids, bool linked)
+    {
+        var set = ids.ToHashSet();
+        if (!linked) return set;
+        var media = AllClips(project).Select(h => h.Clip).OfType<MediaClip>().ToList();
+        var links = media.Where(c => c.LinkId is not null && set.Contains(c.Id)).Select(c => c.LinkId).ToHashSet();
+        set.UnionWith(media.Where(c => c.LinkId is not null && links.Contains(c.LinkId)).Select(c => c.Id));
+        return set;
+    }
+
     /// <summary>The ids of clips this project has and <paramref name="before"/> had not.</summary>
     public static IEnumerable<string> AddedClipIds(this Project project, Project before)
     {

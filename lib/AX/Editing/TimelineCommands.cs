@@ -14,7 +14,7 @@ public sealed record SplitClips : EditCommand
 
     public override EditResult Apply(Project project)
     {
-        var ids = Edits.WithLinks(project, ClipIds, Linked);
+        var ids = project.WithLinks(ClipIds, Linked);
         var cut = ids.Select(project.FindClip).OfType<Clip>().Where(c => c.Start < Frame && Frame < c.End).Select(c => c.Id).ToHashSet();
         if (cut.Count == 0) return new(project, "자를 자리에 클립이 없습니다");
         var links = new Dictionary<string, string>();
@@ -43,7 +43,7 @@ public sealed record MoveClips(string ClipId, IReadOnlyList<string> ClipIds, lon
     {
         if (project.FindClip(ClipId) is not { } lead) return new(project, "클립을 찾을 수 없습니다");
         if (Delta == 0 && TrackShift == 0) return Edits.Done(project);
-        var ids = Edits.WithLinks(project, ClipIds.Append(ClipId), Linked);
+        var ids = project.WithLinks(ClipIds.Append(ClipId), Linked);
         var kind = ProjectQueries.KindOf(lead);
         var ofKind = project.TracksOf(kind);
         var moved = new List<(string TrackId, Clip Clip)>();
@@ -74,7 +74,7 @@ public sealed record TrimClip(string ClipId, bool AtStart, long NewEdge, bool Li
         if (project.FindClip(ClipId) is not { } clip) return new(project, "클립을 찾을 수 없습니다");
         var delta = NewEdge - (AtStart ? clip.Start : clip.End);
         if (delta == 0) return Edits.Done(project);
-        var ids = Edits.WithLinks(project, [ClipId], Linked);
+        var ids = project.WithLinks([ClipId], Linked);
         return Edits.Checked(project, Edits.Map(project, c => !ids.Contains(c.Id) ? c
             : AtStart ? Edits.StartAt(project, c, c.Start + delta)
             : c with { Length = c.Length + delta }));
@@ -86,7 +86,7 @@ public sealed record DeleteClips(IReadOnlyList<string> ClipIds, bool Linked) : E
 {
     public override EditResult Apply(Project project)
     {
-        var ids = Edits.WithLinks(project, ClipIds, Linked);
+        var ids = project.WithLinks(ClipIds, Linked);
         return Edits.Done(Edits.Map(project, c => ids.Contains(c.Id) ? null : c));
     }
 }
@@ -97,7 +97,7 @@ public sealed record RippleDelete(IReadOnlyList<string> ClipIds, bool Linked) : 
 {
     public override EditResult Apply(Project project)
     {
-        var ids = Edits.WithLinks(project, ClipIds, Linked);
+        var ids = project.WithLinks(ClipIds, Linked);
         var gaps = new List<(long Start, long End)>();
         foreach (var clip in project.AllClips().Select(h => h.Clip).Where(c => ids.Contains(c.Id)).OrderBy(c => c.Start))
             if (gaps.Count > 0 && clip.Start <= gaps[^1].End) gaps[^1] = (gaps[^1].Start, Math.Max(gaps[^1].End, clip.End));
@@ -119,7 +119,7 @@ public sealed record SetLink(IReadOnlyList<string> ClipIds, bool Linked) : EditC
         var clips = ClipIds.Select(project.FindClip).OfType<MediaClip>().ToList();
         if (!Linked)
         {
-            var ids = Edits.WithLinks(project, clips.Select(c => c.Id), true);
+            var ids = project.WithLinks(clips.Select(c => c.Id), true);
             return Edits.Done(Edits.Map(project, c => c is MediaClip { LinkId: not null } m && ids.Contains(c.Id) ? m with { LinkId = null } : c));
         }
         if (clips.OfType<VideoClip>().Count() != 1 || !clips.OfType<AudioClip>().Any()) return new(project, "영상 하나와 소리를 함께 골라야 묶을 수 있습니다");
