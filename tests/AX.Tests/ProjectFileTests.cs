@@ -33,6 +33,20 @@ public class ProjectFileTests
     }
 
     [Fact]
+    public async Task A_sound_only_source_saves_and_reopens()
+    {
+        using var temp = new TempFolder();
+        var tone = await TestMedia.SoundAsync(temp);
+        var session = EditSession.FromVideo(tone, await MediaTools.ProbeSourceAsync(tone), null, EditorTrackSet.Default, null, "Malgun Gothic");
+        var file = session.SaveAs(Path.Combine(temp.Path, "tone.axe"));
+
+        var reopened = EditSession.Open(file, temp.Path, null);
+        Assert.Equal(tone, reopened.Project.Sources.Single().ResolvedPath);
+        Assert.Equal(session.Project.Sources.Single().FrameRate, reopened.Project.Sources.Single().FrameRate);
+        Assert.Single(reopened.Project.TracksOf(TrackKind.Audio).SelectMany(t => t.Clips));
+    }
+
+    [Fact]
     public void An_unreadable_file_is_refused_with_its_previous_version_which_opens()
     {
         using var temp = new TempFolder();

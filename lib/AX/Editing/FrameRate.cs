@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace AX.Editing;
 
 /// <summary>A sequence's frame rate as a fraction (30000/1001 stays exact); frames are the timeline's unit.</summary>
@@ -5,7 +7,7 @@ public readonly record struct FrameRate(int Num, int Den)
 {
     public static FrameRate Default { get; } = new(60, 1);
 
-    public double Value => (double)Num / Den;
+    [JsonIgnore] public double Value => (double)Num / Den;
 
     public double ToSeconds(long frames) => frames * (double)Den / Num;
 
