@@ -190,9 +190,11 @@ public class ExportTests
         var project = ProjectFactory.Blank(new SequenceSettings(320, 240, new FrameRate(30, 1)), EditorTrackSet.Default, "DejaVu Sans");
         var s = EditSession.FromProject(InsertMedia.At(project, picture, InsertMedia.StillProbe(picture)!, 0));
         s.Do(new TrimClip(Id(s, TrackKind.Video), false, 30 * 3600, false));
-        var request = Request(s, 0, 30 * 3600, Path.Combine(folder.Path, "long.mp4"));
+        var request = Request(s, 0, 30 * 3600, Path.Combine(folder.Path, "long.mkv")) with { Format = new ExportFormat("mkv", 100, 100) };
         using var stop = new CancellationTokenSource();
-        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => ClipExporter.RunAsync(request, new Stop(stop), stop.Token));
+        var progress = new Stop(stop, folder.Path);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => ClipExporter.RunAsync(request, progress, stop.Token));
+        Assert.Equal(["long.partial.mp4"], progress.Leftovers);   // what a crash would have left, offered for cleanup
         OnlySources(folder, "still.png");
 
         var gone = request with { Project = s.Project with { Sources = [s.Project.Sources[0] with { ResolvedPath = null }] } };
@@ -202,10 +204,16 @@ public class ExportTests
         OnlySources(folder, "still.png");
     }
 
-    /// <summary>Stops the export at its first progress report.</summary>
-    sealed class Stop(CancellationTokenSource stop) : IProgress<double>
+    /// <summary>Stops the export at its first progress report, noting the leftovers the folder would show then.</summary>
+    sealed class Stop(CancellationTokenSource stop, string folder) : IProgress<double>
     {
-        public void Report(double value) => stop.Cancel();
+        public List<string> Leftovers { get; } = [];
+
+        public void Report(double value)
+        {
+            Leftovers.AddRange(EVRARO.LeftoverExports.Find(folder, DateTime.UtcNow + EVRARO.LeftoverExports.Fresh).Select(f => f.Name));
+            stop.Cancel();
+        }
     }
 }
 

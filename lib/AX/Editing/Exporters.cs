@@ -235,8 +235,8 @@ public static partial class ExportFlow
     [GeneratedRegex(@"^(.+)_(trim|crop)\d+(_nosound|_sound)?$")]
     private static partial Regex Suffix();
 
-    /// <summary>Where an export writes until it is done: <c>name.partial.ext</c>.</summary>
-    internal static string PartialPath(string output) => Path.ChangeExtension(output, "partial" + Path.GetExtension(output));
+    /// <summary>Where an export writes until it is done: <c>name.partial.mp4</c> whatever the container (ffmpeg is told it with -f), as the cleanup knows it.</summary>
+    internal static string PartialPath(string output) => Path.ChangeExtension(output, "partial.mp4");
 
     /// <summary>The codec of the span's first picture.</summary>
     public static string SourceCodecOf(ProjectExportRequest request) => request.Project.ClipsIn(request.From, request.To, true)
