@@ -286,6 +286,8 @@ public sealed partial class MainWindow
     /// <summary>타임라인 단축키 — 지우기, 자르기, 도구, 스냅, 복사·붙이기.</summary>
     private bool TimelineKey(KeyEventArgs e)
     {
+        // 미디어 패널이 키보드를 쥔 동안 지우기·복사·붙이기는 그쪽 몫.
+        if (MediaBody.IsKeyboardFocusWithin && (IsShortcut("edit.delete", e) || IsShortcut("edit.copy", e) || IsShortcut("edit.paste", e))) return false;
         if (IsShortcut("edit.delete", e)) DeletePicked(false);
         else if (IsShortcut("edit.rippleDelete", e)) DeletePicked(true);
         else if (IsShortcut("edit.split", e)) CutAtPlayhead();
