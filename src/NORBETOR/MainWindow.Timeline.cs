@@ -458,7 +458,7 @@ public sealed partial class MainWindow
         var axis = LaneAxis.Of(lane?.ActualWidth ?? TrackStack.ActualWidth, lane?.AxisWidth ?? double.NaN, Playhead.Maximum, Rate);
         var at = SnapMark(axis.FrameAt(x), edit.Project.EditPoints(null, true), axis.PixelsPerFrame, !_snapOff);
         if (_dropMemo.Project != edit.Project || _dropMemo.Path != path || _dropMemo.Target != target || _dropMemo.AtFrame != at)
-            _dropMemo = (edit.Project, path, target, at, DropPlaceOf(edit.Project, path, at));
+            _dropMemo = (edit.Project, path, target, at, DropPlaceOf(edit.Project, path, target, at));
         var place = _dropMemo.Place;
         e.Effects = place.Refusal is null ? DragDropEffects.Copy : DragDropEffects.None;
         StatusText.Text = place.Refusal ?? $"여기에 놓기 · {Clock(Rate.ToSeconds(place.Start))} · {Clock(Rate.ToSeconds(place.Length))} 길이";
@@ -469,7 +469,7 @@ public sealed partial class MainWindow
     private string? _probing;
 
     /// <summary>놓일 자리 — 읽어 둔 길이로 재고, 아직 모르면 읽으러 보낸다.</summary>
-    private DropPlace DropPlaceOf(Project project, string path, long at)
+    private DropPlace DropPlaceOf(Project project, string path, string target, long at)
     {
         if (!SamePath(_probeSeen.Path, path))
         {
@@ -477,7 +477,7 @@ public sealed partial class MainWindow
             return new DropPlace(at, 1, null);
         }
         var probe = _probeSeen.Report;
-        var result = new InsertClip(path, probe, at).Apply(project);
+        var result = new InsertClip(path, probe, at, target).Apply(project);
         var length = result.Project.AddedClipIds(project).Select(id => result.Project.FindClip(id)!.Length).DefaultIfEmpty(1).Max();
         return new DropPlace(at, length, result.Refusal);
     }
@@ -500,13 +500,13 @@ public sealed partial class MainWindow
         _dropMemo = default;
         if (DropPath(e) is not { } path) return;
         if (_edit is null) { Fire(LoadVideoAsync(path), "파일 열기 실패"); return; }
-        var at = memo.Path == path ? memo.Place.Start : ProjectQueries.SequenceLength(_edit.Project);
+        var (at, target) = memo.Path == path ? (memo.Place.Start, memo.Target) : (ProjectQueries.SequenceLength(_edit.Project), null);
         Fire(DropAsync(), "미디어를 넣지 못했습니다");
 
         async Task DropAsync()
         {
             var probe = await ProbeAsync(path);
-            if (RunEdit(new InsertClip(path, probe, at))) StatusText.Text = "타임라인에 넣었습니다 · " + Path.GetFileName(path);
+            if (RunEdit(new InsertClip(path, probe, at, target))) StatusText.Text = "타임라인에 넣었습니다 · " + Path.GetFileName(path);
         }
     }
 }

@@ -12,8 +12,9 @@ public static class InsertMedia
     /// <summary>The media appended after the last clip.</summary>
     public static Project Append(Project project, string path, SourceProbe probe) => At(project, path, probe, project.SequenceLength());
 
-    /// <summary>The media placed at a frame on V1/A1, its source added (or reused when the file is already one).</summary>
-    public static Project At(Project project, string path, SourceProbe probe, long frame)
+    /// <summary>The media placed at a frame on V1/A1, its source added (or reused when the file is already one). On a video lane the
+    /// picture goes there and its sound on the first audio track free there; on an audio lane the sound goes there.</summary>
+    public static Project At(Project project, string path, SourceProbe probe, long frame, string? trackId = null)
     {
         var source = project.Sources.FirstOrDefault(s => string.Equals(s.ResolvedPath, path, StringComparison.OrdinalIgnoreCase))
             ?? MediaSource.From(ProjectFactory.NewId(), path, probe);
@@ -23,9 +24,11 @@ public static class InsertMedia
         var name = Path.GetFileName(path);
         var link = probe.HasVideo && probe.HasAudio ? ProjectFactory.NewId() : null;
         var tracks = project.Tracks;
-        if (probe.HasVideo && project.FirstTrack(TrackKind.Video) is { } video)
+        var lane = project.FindTrack(trackId);
+        var free = lane?.Kind == TrackKind.Video ? project.TracksOf(TrackKind.Audio).FirstOrDefault(t => t.Clips.All(c => c.End <= frame || c.Start >= frame + length)) : null;
+        if (probe.HasVideo && (lane?.Kind == TrackKind.Video ? lane : project.FirstTrack(TrackKind.Video)) is { } video)
             tracks = tracks.Replace(video, video with { Clips = Placed(video, new VideoClip(ProjectFactory.NewId(), name, frame, length, source.Id, 0) { LinkId = link }) });
-        if (probe.HasAudio && !probe.IsStill && project.FirstTrack(TrackKind.Audio) is { } audio)
+        if (probe.HasAudio && !probe.IsStill && (lane?.Kind == TrackKind.Audio ? lane : free ?? project.FirstTrack(TrackKind.Audio)) is { } audio)
             tracks = tracks.Replace(audio, audio with { Clips = Placed(audio, new AudioClip(ProjectFactory.NewId(), name, frame, length, source.Id, 0) { LinkId = link }) });
         return project with { Tracks = tracks, Sources = sources };
     }

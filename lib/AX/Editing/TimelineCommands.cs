@@ -172,13 +172,13 @@ public sealed record PasteClips(ImmutableArray<CopiedClip> Clips, long At) : Edi
     }
 }
 
-/// <summary>Puts a media file on V1/A1 at a frame (<see cref="InsertMedia.At"/>); refused when the place is taken.</summary>
-public sealed record InsertClip(string Path, SourceProbe Probe, long At) : EditCommand("미디어 넣음")
+/// <summary>Puts a media file on V1/A1, or the lane it is dropped on, at a frame (<see cref="InsertMedia.At"/>); refused when the place is taken.</summary>
+public sealed record InsertClip(string Path, SourceProbe Probe, long At, string? TrackId = null) : EditCommand("미디어 넣음")
 {
     public override EditResult Apply(Project project)
     {
         if (!Probe.HasVideo && !Probe.HasAudio) return new(project, "영상도 소리도 없는 파일입니다");
-        var after = InsertMedia.At(project, Path, Probe, At);
+        var after = InsertMedia.At(project, Path, Probe, At, TrackId);
         if (after.AllClips().Count() == project.AllClips().Count()) return new(project, "넣을 트랙이 없습니다");
         return Edits.Checked(project, after);
     }
