@@ -223,7 +223,8 @@ public sealed partial class MainWindow
         var dialog = new OpenFileDialog
         {
             Title = _edit is null ? "열기" : "미디어 넣기",
-            Filter = "영상 · 그림 · 프로젝트|*.mp4;*.mkv;*.mov;*.png;*.jpg;*.jpeg;*.bmp;*.gif;*.webp;*.axe;*.m4a;*.wav;*.mp3|모든 파일|*.*",
+            Filter = _edit is null ? "영상 · 그림 · 프로젝트|*.mp4;*.mkv;*.mov;*.png;*.jpg;*.jpeg;*.bmp;*.gif;*.webp;*.axe;*.m4a;*.wav;*.mp3|모든 파일|*.*"
+                : "영상 · 그림 · 소리|*.mp4;*.mkv;*.mov;*.png;*.jpg;*.jpeg;*.bmp;*.gif;*.webp;*.m4a;*.wav;*.mp3;*.aac|모든 파일|*.*",
             InitialDirectory = OutputDirectory,
             Multiselect = _edit is not null,
         };

@@ -27,9 +27,13 @@ public sealed partial class MediaBrowser
     /// <summary>The clip a drag from this panel carries, or null for any other drag.</summary>
     public string? DraggedItem(DragEventArgs e) => e.Data.GetDataPresent(DragFormat) ? e.Data.GetData(DragFormat) as string : null;
 
-    /// <summary>The dropped files the editor takes: into a project what the timeline takes, else what opens as one.</summary>
-    public MediaDrop DroppedFiles(DragEventArgs e, bool hasProject) =>
-        new((Files(e.Data) ?? []).Where(p => File.Exists(p) && (hasProject ? InsertMedia.CanInsert(p) : MediaFolders.IsEditable(p))).ToList());
+    /// <summary>The dropped files the editor takes: into a project what the timeline takes (or a lone project, which opens), else what opens as one.</summary>
+    public MediaDrop DroppedFiles(DragEventArgs e, bool hasProject)
+    {
+        var files = (Files(e.Data) ?? []).Where(File.Exists).ToList();
+        return new(hasProject && files is [var one] && MediaFolders.IsProject(one) ? files
+            : files.Where(p => hasProject ? InsertMedia.CanInsert(p) : MediaFolders.IsEditable(p)).ToList());
+    }
 
     static string[]? Files(IDataObject data)
     {
