@@ -35,6 +35,7 @@ public sealed partial class MainWindow : Window, IInspectorHost, IMediaHost, IEd
     /// <summary>설정 창에서 저장했을 수 있다 — 바뀐 출력 폴더만 반영, 같으면 할 일이 없다.</summary>
     public void CommonSettingsChanged()
     {
+        ShortcutsChanged?.Invoke(this, EventArgs.Empty);   // 다른 도구에서 바꾼 단축키도 여기서 바꾼 것처럼
         if (PathCompare.Same(_shownOutput, OutputDirectory)) return;
         UpdateFolderTooltip();
         UpdateOutputPreview();
