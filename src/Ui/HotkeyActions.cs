@@ -9,7 +9,7 @@ public static class HotkeyActions
 {
     static bool _taking;
 
-    /// <summary>Takes the screen under the cursor (or the last region again) into the shots folder's day folder, copies it
+    /// <summary>Takes a region picked on the screen under the cursor (or the last region again) into the shots folder's day folder, copies it
     /// when the shot settings say so and tells <paramref name="notify"/>; the line to show when it could not.</summary>
     public static async Task<string?> ShotAsync(CommonSettings common, ShotSettings shot, bool last, Action<string> notify)
     {
@@ -19,7 +19,7 @@ public static class HotkeyActions
         {
             var folder = Path.Combine(common.ShotDirectory, ShotTaker.DayFolder(DateTime.Now));
             if (await ShotTaker.TakeAsync(folder, common.FilePrefix, last) is not (var picture, var path))
-                return "다시 캡처할 지난 영역이 없습니다 · 먼저 화면을 캡처하세요";
+                return last ? "다시 캡처할 지난 영역이 없습니다 · 먼저 화면을 캡처하세요" : null;   // 고르다 그만두면 말없이
             if (shot.ShotCopy)
                 try { Clipboard.SetImage(picture); }
                 catch (System.Runtime.InteropServices.COMException) { /* 클립보드를 다른 프로그램이 쥐고 있다. 파일은 남았다 */ }
