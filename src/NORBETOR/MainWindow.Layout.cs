@@ -20,10 +20,10 @@ public sealed partial class MainWindow {
 	/// <summary>Puts the named parts into the window: title bar, media | viewer and timeline | inspector, status bar, and the
 	/// export panel parked in a collapsed host. Runs in the constructor before ConnectLayout.</summary>
 	private void ComposeLayout() {
-		Style S(string key) => (Style)FindResource(key);
-		Brush B(string key) => (Brush)FindResource(key);
-		Geometry G(string key) => (Geometry)FindResource(key);
-		Brush text = B("TextBrush"), bright = B("BrightBrush"), dim = B("DimBrush"), accent = B("AccentBrush");
+		Style StyleOf(string key) => (Style)FindResource(key);
+		Brush BrushOf(string key) => (Brush)FindResource(key);
+		Geometry GeometryOf(string key) => (Geometry)FindResource(key);
+		Brush text = BrushOf("TextBrush"), bright = BrushOf("BrightBrush"), dim = BrushOf("DimBrush"), accent = BrushOf("AccentBrush");
 		const VerticalAlignment Mid = VerticalAlignment.Center;
 		const Visibility Gone = Visibility.Collapsed;
 
@@ -48,17 +48,17 @@ public sealed partial class MainWindow {
 		}
 		TextBlock Words(TextBlock block, string words, string? style = null) {
 			(block.Text, block.VerticalAlignment) = (words, Mid);
-			if (style is not null) block.Style = S(style);
+			if (style is not null) block.Style = StyleOf(style);
 			return block;
 		}
 		TextBlock Say(string words, string? style = null) => Words(new TextBlock(), words, style);
 		TextBlock Small(TextBlock block, string words, Brush? brush = null) { Words(block, words).FontSize = 11; block.Foreground = brush ?? dim; return block; }
-		TextBlock Glyph(string code, double size = 13) => new() { Text = code, Style = S("MenuGlyph"), FontSize = size };
-		Path Drawn(Path path, Geometry data, double size) { (path.Data, path.Style, path.Width, path.Height) = (data, S("Icon"), size, size); return path; }
+		TextBlock Glyph(string code, double size = 13) => new() { Text = code, Style = StyleOf("MenuGlyph"), FontSize = size };
+		Path Drawn(Path path, Geometry data, double size) { (path.Data, path.Style, path.Width, path.Height) = (data, StyleOf("Icon"), size, size); return path; }
 		Path Shape(string data, double size) => Drawn(new Path(), Geometry.Parse(data), size);
 		T Btn<T>(T button, object content, string? tip = null) where T : ButtonBase {
 			(button.Content, button.ToolTip) = (content, tip ?? button.ToolTip);
-			button.Style ??= S("TransportButton");
+			button.Style ??= StyleOf("TransportButton");
 			return button;
 		}
 		// Title bar and timeline buttons take no focus: Space and the arrows stay the editor's keys.
@@ -69,7 +69,7 @@ public sealed partial class MainWindow {
 		}
 		T Bare<T>(T button) where T : Control { (button.Background, button.BorderThickness) = (Brushes.Transparent, new(0)); return button; }
 		StackPanel Choices(params ButtonBase[] buttons) {
-			foreach (var button in buttons) { button.Style ??= S("TransportButton"); (button.Padding, button.Margin) = (new(7, 2, 7, 2), new(0, 0, 3, 0)); }
+			foreach (var button in buttons) { button.Style ??= StyleOf("TransportButton"); (button.Padding, button.Margin) = (new(7, 2, 7, 2), new(0, 0, 3, 0)); }
 			return Row(buttons);
 		}
 		Slider Range(Slider slider, double min, double max, double value, double step) {
@@ -90,7 +90,7 @@ public sealed partial class MainWindow {
 			row.Children.Add(value);
 			return row;
 		}
-		Border Rule() => new() { Style = S("SectionRule") };
+		Border Rule() => new() { Style = StyleOf("SectionRule") };
 		// An inspector section: a rule, its title with a button at the right, its rows; folded until its toggle opens it.
 		void Section(StackPanel section, string title, UIElement? head, params UIElement[] rows) {
 			var header = new DockPanel { Margin = new(0, 0, 0, 4) };
@@ -120,14 +120,14 @@ public sealed partial class MainWindow {
 		});
 		// Plain controls dark, here and in the export window the panel moves to.
 		var looks = new ResourceDictionary {
-			[typeof(Button)] = new Style(typeof(Button), S("Flat")),
-			[typeof(ToggleButton)] = new Style(typeof(ToggleButton), S("Flat")),
+			[typeof(Button)] = new Style(typeof(Button), StyleOf("Flat")),
+			[typeof(ToggleButton)] = new Style(typeof(ToggleButton), StyleOf("Flat")),
 			[typeof(CheckBox)] = new Style(typeof(CheckBox)) { Setters = { new Setter(ForegroundProperty, text), new Setter(MarginProperty, new Thickness(0, 3, 0, 3)) } },
 			[typeof(RadioButton)] = new Style(typeof(RadioButton)) { Setters = { new Setter(ForegroundProperty, text) } },
 			[typeof(TreeViewItem)] = new Style(typeof(TreeViewItem)) { Setters = { new Setter(ForegroundProperty, text) } },
 			[typeof(TextBox)] = new Style(typeof(TextBox)) {
 				Setters = {
-					new Setter(ForegroundProperty, bright), new Setter(BackgroundProperty, Plates.Box), new Setter(BorderBrushProperty, B("EdgeBrush")),
+					new Setter(ForegroundProperty, bright), new Setter(BackgroundProperty, Plates.Box), new Setter(BorderBrushProperty, BrushOf("EdgeBrush")),
 					new Setter(TextBoxBase.CaretBrushProperty, bright), new Setter(TextBoxBase.SelectionBrushProperty, accent),
 					new Setter(PaddingProperty, new Thickness(3, 2, 3, 2)), new Setter(VerticalContentAlignmentProperty, Mid),
 				},
@@ -139,7 +139,7 @@ public sealed partial class MainWindow {
 		// ── Title bar: mark and shaded pill | divider and menus | tools, the window buttons over the tools' last strip.
 		var pillName = new TextBlock { Foreground = bright, VerticalAlignment = Mid };
 		pillName.SetBinding(TextBlock.TextProperty, new Binding("Text") { Source = ProjectNameRun });
-		(ShadePill.Visibility, ShadePill.Background, ShadePill.CornerRadius, ShadePill.Child) = (Gone, B("PlateBrush"), new(10), pillName);
+		(ShadePill.Visibility, ShadePill.Background, ShadePill.CornerRadius, ShadePill.Child) = (Gone, BrushOf("PlateBrush"), new(10), pillName);
 		(ShadePill.Padding, ShadePill.Margin, ShadePill.VerticalAlignment) = (new(10, 2, 10, 2), new(0, 0, 8, 0), Mid);
 		Fill(Lines(ShadeGroup, "Auto Auto"), new TextBlock { Text = "AXE", FontWeight = FontWeights.Bold, Foreground = bright, Margin = new(6, 0, 8, 0), VerticalAlignment = Mid },
 			Cell(ShadePill, 0, 1));
@@ -152,14 +152,14 @@ public sealed partial class MainWindow {
 		Tool(CaptionSectionButton, "자막", "자막 패널");
 		Tool(CropSectionButton, "크롭", "크롭 패널");
 		(ExportButtonText.Text, ExportButtonText.Margin, ExportButtonText.TextAlignment) = ("Export", new(6, 0, 0, 0), TextAlignment.Center);
-		Tool(ExportButton, Row(new Grid { Children = { ExportRing, Drawn(ExportButtonIcon, G("Icon.Export"), 13) } }, ExportButtonText), "내보내기");
+		Tool(ExportButton, Row(new Grid { Children = { ExportRing, Drawn(ExportButtonIcon, GeometryOf("Icon.Export"), 13) } }, ExportButtonText), "내보내기");
 		(ExportButton.Background, ExportButton.Foreground, ExportButton.Padding, ExportButton.Margin) = (accent, bright, new(10, 0, 10, 0), new(6, 0, 8, 0));
 		const double WindowButton = 46;
 		(TopBarTools.Orientation, TopBarTools.VerticalAlignment) = (Orientation.Horizontal, Mid);
 		// The last strip is the window buttons' room, so FitMenuBar's TopBarTools width counts them too.
 		Fill(TopBarTools, TimecodeButton, CaptionSectionButton, CropSectionButton, ExportButton, Sessions, new Border { Width = 3 * WindowButton + 4 });
 		Tool(MinimizeButton, Glyph("\uE921", 10), "최소화");
-		Tool(MaximizeButton, Drawn(MaximizeGlyph, G("Icon.Maximize"), 10), "최대화 · 이전 크기");
+		Tool(MaximizeButton, Drawn(MaximizeGlyph, GeometryOf("Icon.Maximize"), 10), "최대화 · 이전 크기");
 		Tool(CloseButton, Glyph("\uE8BB", 10), "닫기");
 		foreach (var button in new[] { MinimizeButton, MaximizeButton, CloseButton })
 			(Bare(button).Width, button.Height, button.Margin) = (WindowButton, double.NaN, new(0));
@@ -213,7 +213,7 @@ public sealed partial class MainWindow {
 		(ColumnFilterPopup.PlacementTarget, ColumnFilterPopup.Placement, ColumnFilterPopup.StaysOpen, ColumnFilterPopup.AllowsTransparency) =
 			(ColumnFilterButton, PlacementMode.Bottom, false, true);
 		ColumnFilterPopup.Child = new Border {
-			Style = S("MenuPlate"), Padding = new(10, 6, 10, 6), Child = Fill(new StackPanel(), ColumnDate, ColumnSize, ColumnLength, ColumnResolution, ColumnFormat),
+			Style = StyleOf("MenuPlate"), Padding = new(10, 6, 10, 6), Child = Fill(new StackPanel(), ColumnDate, ColumnSize, ColumnLength, ColumnResolution, ColumnFormat),
 		};
 		Btn(ColumnFilterButton, "열 ▾", "보일 열 고르기").Padding = new(6, 0, 6, 0);
 		Plate(MediaColumnsHeader, Plates.Head, new(0, 0, 0, 1));   // the media browser puts its column titles and the filter button in it
@@ -242,7 +242,7 @@ public sealed partial class MainWindow {
 
 		// ── Timeline toolbar: tools | transport | playback, scale and caption files; its top edge drags the timeline's height.
 		Tool(SelectToolButton, Shape("M0,0 V13 L3.5,9.8 L6,15 L8.2,14 L5.8,8.9 L10.5,8.9 Z", 13), "선택").IsChecked = true;
-		Tool(BladeToolButton, Drawn(BladeToolIcon, G("Icon.Blade"), 14), "자르기");
+		Tool(BladeToolButton, Drawn(BladeToolIcon, GeometryOf("Icon.Blade"), 14), "자르기");
 		Tool(BladeMoreButton, Say("▾"), "자르기 방식 고르기");
 		(BladeMoreButton.MinWidth, BladeMoreButton.Padding, BladeMoreButton.Margin) = (14, new(2, 0, 2, 0), new(0, 0, 8, 0));
 		Tool(SnapToolButton, Shape("F0 M1,0 H5 V7 A3,3 0 0 0 11,7 V0 H15 V7 A7,7 0 0 1 1,7 Z", 13), "스냅").IsChecked = true;
@@ -304,7 +304,7 @@ public sealed partial class MainWindow {
 		(ProjectNameRun.Text, ProjectDirtyRun.Foreground) = ("새 프로젝트", Plates.Amber);
 		ProjectTitleText.Inlines.Add(ProjectNameRun);
 		ProjectTitleText.Inlines.Add(ProjectDirtyRun);
-		(ProjectTitleText.Style, ProjectTitleText.FontSize, ProjectTitleText.TextTrimming, ProjectTitleText.Margin) = (S("Section"), 14, TextTrimming.CharacterEllipsis, new(16, 2, 16, 8));
+		(ProjectTitleText.Style, ProjectTitleText.FontSize, ProjectTitleText.TextTrimming, ProjectTitleText.Margin) = (StyleOf("Section"), 14, TextTrimming.CharacterEllipsis, new(16, 2, 16, 8));
 		Words(ClipEmptyText, "클립을 고르면 원본 파일의 정보가 여기에 나옵니다", "Note").Margin = new(16, 0, 16, 6);
 		var info = Lines(new Grid(), "Auto *");
 		(string, FrameworkElement)[] facts = [("파일", ClipFileText), ("해상도", ClipSizeText), ("프레임", ClipFpsText), ("길이", ClipLengthText),
@@ -312,16 +312,16 @@ public sealed partial class MainWindow {
 		for (var i = 0; i < facts.Length; i++) {
 			var (label, value) = facts[i];
 			info.RowDefinitions.Add(new() { Height = GridLength.Auto });
-			Fill(info, Cell(new TextBlock { Text = label, Style = S("MenuInfoLabel"), Margin = new(0, 2, 10, 2), VerticalAlignment = Mid }, i, 0), Cell(value, i, 1));
+			Fill(info, Cell(new TextBlock { Text = label, Style = StyleOf("MenuInfoLabel"), Margin = new(0, 2, 10, 2), VerticalAlignment = Mid }, i, 0), Cell(value, i, 1));
 			if (value is TextBlock fact) (fact.Foreground, fact.TextTrimming, fact.VerticalAlignment) = (bright, TextTrimming.CharacterEllipsis, Mid);
 		}
 		Bare(Btn(ClipPathButton, "—")).IsEnabled = false;   // ShowClipInfo enables it with a folder
 		(ClipPathButton.HorizontalContentAlignment, ClipPathButton.Padding) = (HorizontalAlignment.Left, new(0, 1, 0, 1));
-		(ClipInfoBox.Style, ClipInfoBox.Margin, ClipInfoBox.Visibility, ClipInfoBox.Child) = (S("MenuInfoCard"), new(16, 0, 16, 6), Gone, info);
+		(ClipInfoBox.Style, ClipInfoBox.Margin, ClipInfoBox.Visibility, ClipInfoBox.Child) = (StyleOf("MenuInfoCard"), new(16, 0, 16, 6), Gone, info);
 		Fill(ClipPanel, ProjectTitleText, ClipEmptyText, ClipInfoBox, Effects);
 
 		// Captions: the shared font and scale, then the picked caption's text, look, place and time.
-		Btn(AddCaptionButton, Row(Drawn(new Path(), G("Icon.Plus"), 10), Say(" 자막 넣기")), "재생 헤드 자리에 자막 넣기").FontSize = 11;
+		Btn(AddCaptionButton, Row(Drawn(new Path(), GeometryOf("Icon.Plus"), 10), Say(" 자막 넣기")), "재생 헤드 자리에 자막 넣기").FontSize = 11;
 		Btn(CapFontButton, "글꼴", "자막 글꼴 고르기").HorizontalContentAlignment = HorizontalAlignment.Left;
 		Words(CaptionHintText, "타임라인이나 화면에서 자막을 고르면 여기서 고칩니다", "Note").Margin = new(0, 4, 0, 2);
 		(CapText.AcceptsReturn, CapText.TextWrapping, CapText.MinHeight, CapText.MaxHeight, CapText.Margin) = (true, TextWrapping.Wrap, 56, 140, new(0, 4, 0, 4));
@@ -333,8 +333,8 @@ public sealed partial class MainWindow {
 			(Btn(button, words, tip).Margin, button.Padding) = (new(0, 0, 3, 3), new(4, 2, 4, 2));
 		foreach (var (box, tip) in new[] { (CapX, "가로 자리 (px, 상자 가운데)"), (CapY, "세로 자리 (px, 상자 가운데)"), (CapStart, "시작 (초)"), (CapEnd, "끝 (초)") })
 			(box.Width, box.ToolTip) = (64, tip);
-		Btn(CapDeleteButton, Row(Drawn(new Path(), G("Icon.Trash"), 11), Say(" 자막 지우기")), "고른 자막 지우기");
-		(CapDeleteButton.Foreground, CapDeleteButton.HorizontalAlignment, CapDeleteButton.Margin) = (B("DangerBrush"), HorizontalAlignment.Left, new(0, 8, 0, 0));
+		Btn(CapDeleteButton, Row(Drawn(new Path(), GeometryOf("Icon.Trash"), 11), Say(" 자막 지우기")), "고른 자막 지우기");
+		(CapDeleteButton.Foreground, CapDeleteButton.HorizontalAlignment, CapDeleteButton.Margin) = (BrushOf("DangerBrush"), HorizontalAlignment.Left, new(0, 8, 0, 0));
 		(CapColorField.ToolTip, CapOutlineField.ToolTip, CaptionPanel.Visibility) = ("글자 색", "외곽선 색", Gone);   // the panel shows while a caption is picked
 		Fill(CaptionPanel, CapText,
 			Labelled("크기", Range(CapSize, 8, 400, 48, 1), Readout(CapSizeText, "48px")),
@@ -393,14 +393,14 @@ public sealed partial class MainWindow {
 		Small(ExportCodecText, "").Margin = new(0, 0, 0, 8);
 		ExportResolutionValue.Text = ExportSizeValue.Text = "—";
 		(ExportSizeUnit.FontSize, ExportSizeUnit.Foreground) = (12, dim);
-		var resolution = new TextBlock { Style = S("MenuInfoValue") };
+		var resolution = new TextBlock { Style = StyleOf("MenuInfoValue") };
 		resolution.Inlines.Add(ExportResolutionValue);
-		var size = new TextBlock { Style = S("MenuInfoValue") };
+		var size = new TextBlock { Style = StyleOf("MenuInfoValue") };
 		size.Inlines.AddRange(new[] { ExportSizeValue, ExportSizeUnit });
 		var figures = Fill(Lines(new Grid(), "* *"), Fill(new StackPanel(), Say("해상도", "MenuInfoLabel"), resolution),
 			Cell(Fill(new StackPanel(), Say("예상 크기", "MenuInfoLabel"), size), 0, 1));
 		(ExportRatioFill.Width, ExportRatioRest.Width) = (new GridLength(0, GridUnitType.Star), new GridLength(1, GridUnitType.Star));
-		var ratio = new Grid { Height = 4, Margin = new(0, 6, 0, 4), Background = B("EdgeBrush"), Children = { new Border { Background = accent } } };
+		var ratio = new Grid { Height = 4, Margin = new(0, 6, 0, 4), Background = BrushOf("EdgeBrush"), Children = { new Border { Background = accent } } };
 		ratio.ColumnDefinitions.Add(ExportRatioFill);
 		ratio.ColumnDefinitions.Add(ExportRatioRest);
 		Small(ExportRatioText, "", text);
@@ -409,14 +409,14 @@ public sealed partial class MainWindow {
 		foreach (var (choice, words, tip) in new[] {
 			(ExportRangeOnly, "In – Out", "In 부터 Out 까지만"), (ExportWhole, "전체", "타임라인 전체"), (ExportCaptionNone, "빼기", "자막 없이"),
 			(ExportCaptionTrack, "자막 트랙", "켜고 끄는 자막 트랙으로 (다시 굽지 않음)"), (ExportCaptionBurn, "굽기", "자막을 화면에 구워 넣기") })
-			(choice.Content, choice.ToolTip, choice.Style) = (words, tip, S("ExportSegment"));
+			(choice.Content, choice.ToolTip, choice.Style) = (words, tip, StyleOf("ExportSegment"));
 		ExportRangeOnly.IsChecked = ExportCaptionBurn.IsChecked = ExportTimecode.IsChecked = true;
 		(ExportAudio.Content, ExportTimecode.Content, ExportCrop.Content) = ("소리 넣기", "타임코드 넣기", "크롭 영역만");
 		ExportAudio.IsChecked = true;
 		Small(ExportFastText, "", Plates.Good).Visibility = Gone;
 		(ExportFastText.TextWrapping, ExportFastText.Margin) = (TextWrapping.Wrap, new(0, 6, 0, 0));
 		(ExportWarnTitle.Foreground, ExportWarnTitle.FontWeight, ExportWarnTitle.TextWrapping) = (bright, FontWeights.SemiBold, TextWrapping.Wrap);
-		(ExportWarnWhy.Style, ExportWarnWhy.FontSize, ExportWarnWhy.Margin) = (S("Note"), 11, new(0, 2, 0, 0));
+		(ExportWarnWhy.Style, ExportWarnWhy.FontSize, ExportWarnWhy.Margin) = (StyleOf("Note"), 11, new(0, 2, 0, 0));
 		Small(ExportFixLabel, "더 빨리 저장하려면").Margin = new(0, 8, 0, 0);
 		Plate(ExportWarn, Plates.WarnBack, new(1), Fill(new StackPanel(), ExportWarnTitle, ExportWarnWhy, ExportFixLabel, ExportFixes)).BorderBrush = Plates.Amber;
 		(ExportWarn.Visibility, ExportWarn.CornerRadius, ExportWarn.Padding, ExportWarn.Margin) = (Gone, new(4), new(10, 8, 10, 8), new(0, 8, 0, 0));
@@ -429,11 +429,11 @@ public sealed partial class MainWindow {
 		(ExportShrink.Content, ExportShrink.Margin, ExportNameInput.ToolTip) = ("크기 줄이기", new(0, 0, 8, 0), "비워 두면 알아서 이름을 짓습니다");
 		Btn(ChooseFolderButton, "저장 폴더…", "저장 폴더 지정").Margin = new(0, 0, 3, 0);
 		Btn(OpenFolderButton, "폴더 열기", "저장 폴더를 탐색기에서 열기").Margin = new(3, 0, 0, 0);
-		(OutputPreview.Style, OutputPreview.FontSize, OutputPreview.Margin) = (S("Note"), 11, new(0, 6, 0, 0));
+		(OutputPreview.Style, OutputPreview.FontSize, OutputPreview.Margin) = (StyleOf("Note"), 11, new(0, 6, 0, 0));
 		(ExportConfirmText.Text, ExportConfirmText.FontWeight, ExportConfirmText.Foreground) = ("내보내기", FontWeights.SemiBold, bright);
 		Small(ExportConfirmSize, "", Paint.Solid(0xCCFFFFFFu));
 		// Blue to go, amber when the save re-encodes (Tag "warn").
-		var confirm = new Style(typeof(Button), S("Flat")) { Setters = { new Setter(BackgroundProperty, accent) } };
+		var confirm = new Style(typeof(Button), StyleOf("Flat")) { Setters = { new Setter(BackgroundProperty, accent) } };
 		confirm.Triggers.Add(new Trigger { Property = TagProperty, Value = "warn", Setters = { new Setter(BackgroundProperty, Plates.Warn) } });
 		(ExportConfirm.Style, ExportConfirm.HorizontalContentAlignment, ExportConfirm.Padding, ExportConfirm.Margin) =
 			(confirm, HorizontalAlignment.Stretch, new(12, 8, 12, 8), new(0, 10, 0, 0));
@@ -448,7 +448,7 @@ public sealed partial class MainWindow {
 			Fill(new DockPanel { Margin = new(0, 3, 0, 3) }, Docked(ExportShrink, Dock.Left), Docked(Readout(ExportScaleText, "50%", 40), Dock.Right), ExportScale),
 			Rule(), Labelled("파일 이름", ExportNameInput),
 			Fill(new UniformGrid { Columns = 2, Margin = new(0, 4, 0, 0) }, ChooseFolderButton, OpenFolderButton),
-			OutputPreview, ExportConfirm)).BorderBrush = B("EdgeBrush");
+			OutputPreview, ExportConfirm)).BorderBrush = BrushOf("EdgeBrush");
 		(ExportHost.Visibility, ExportHost.Content) = (Gone, ExportPanel);
 
 		// ── The window's rows: title bar, body, status bar (SetContentVisible rewrites these three heights).

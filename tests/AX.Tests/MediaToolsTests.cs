@@ -15,7 +15,6 @@ public class MediaToolsTests
             (probe.Width, probe.Height, probe.FrameRate, probe.HasVideo, probe.HasAudio, probe.IsStill, probe.Codec));
         Assert.Equal(2, probe.Duration, 0.1);
         Assert.Equal((new FileInfo(video).Length, File.GetLastWriteTimeUtc(video)), (probe.Size, probe.Modified));
-        Assert.True(probe.Bitrate > 0);
         Assert.Equal(options, probe.Profile);
         Assert.Equal(probe.Duration, await MediaTools.DurationAsync(video));
 

@@ -7,7 +7,7 @@ namespace AX.Editing;
 public sealed record VideoPick(string Path, SourceProbe Probe, CaptionSet? Captions, RecordingOptions? Options);
 
 /// <summary>A video left out of a new project, and why.</summary>
-public sealed record SkippedVideo(string Path, string Reason);
+public sealed record SkippedVideo(string Reason);
 
 /// <summary>A new project from several videos: the session (null when none could be used) and what was left out.</summary>
 public sealed record VideosOpened(EditSession? Session, ImmutableArray<SkippedVideo> Skipped);
@@ -15,7 +15,7 @@ public sealed record VideosOpened(EditSession? Session, ImmutableArray<SkippedVi
 /// <summary>The project being edited: its undo history, the gesture in progress, and the file it is saved to.</summary>
 public sealed class EditSession
 {
-    sealed record Step(string Name, Project Before, Project After, string? MergeKey);
+    sealed record Step(string Name, Project Before, Project After);
 
     readonly List<Step> _undo = [];
     readonly List<Step> _redo = [];
@@ -68,8 +68,8 @@ public sealed class EditSession
         var usable = new List<VideoPick>();
         foreach (var pick in picks)
         {
-            if (!pick.Probe.HasVideo && !pick.Probe.HasAudio) skipped.Add(new(pick.Path, System.IO.Path.GetFileName(pick.Path) + " · 영상도 소리도 없음"));
-            else if (!double.IsFinite(pick.Probe.Duration) || pick.Probe.Duration <= 0) skipped.Add(new(pick.Path, System.IO.Path.GetFileName(pick.Path) + " · 길이 없음"));
+            if (!pick.Probe.HasVideo && !pick.Probe.HasAudio) skipped.Add(new(System.IO.Path.GetFileName(pick.Path) + " · 영상도 소리도 없음"));
+            else if (!double.IsFinite(pick.Probe.Duration) || pick.Probe.Duration <= 0) skipped.Add(new(System.IO.Path.GetFileName(pick.Path) + " · 길이 없음"));
             else usable.Add(pick);
         }
         if (usable.Count == 0) return new(null, skipped.ToImmutable());
@@ -124,34 +124,27 @@ public sealed class EditSession
         if (command.MergeKey is { } key && key == _lastMerge && _undo.Count > 0)
             _undo[^1] = _undo[^1] with { After = result.Project };
         else
-            _undo.Add(new Step(command.Name, before, result.Project, command.MergeKey));
+            _undo.Add(new Step(command.Name, before, result.Project));
         _lastMerge = command.MergeKey;
         _redo.Clear();
         SetProject(result.Project);
         return result;
     }
 
-    public bool Undo()
-    {
-        if (InGesture) FinishGesture(false);
-        if (_undo.Count == 0) return false;
-        var step = _undo[^1];
-        _undo.RemoveAt(_undo.Count - 1);
-        _redo.Add(step);
-        _lastMerge = null;
-        SetProject(step.Before);
-        return true;
-    }
+    public bool Undo() => Move(_undo, _redo, true);
 
-    public bool Redo()
+    public bool Redo() => Move(_redo, _undo, false);
+
+    /// <summary>Takes the last step off one list onto the other; the project as it was before it (undo) or after it (redo).</summary>
+    bool Move(List<Step> from, List<Step> to, bool back)
     {
         if (InGesture) FinishGesture(false);
-        if (_redo.Count == 0) return false;
-        var step = _redo[^1];
-        _redo.RemoveAt(_redo.Count - 1);
-        _undo.Add(step);
+        if (from.Count == 0) return false;
+        var step = from[^1];
+        from.RemoveAt(from.Count - 1);
+        to.Add(step);
         _lastMerge = null;
-        SetProject(step.After);
+        SetProject(back ? step.Before : step.After);
         return true;
     }
 
@@ -183,7 +176,7 @@ public sealed class EditSession
             SetProject(start);
             return;
         }
-        _undo.Add(new Step(pending.Name, start, Project, null));
+        _undo.Add(new Step(pending.Name, start, Project));
         _lastMerge = null;
         _redo.Clear();
     }

@@ -20,9 +20,9 @@ public sealed record RenderRequest(Project Project, long From, long To, RenderPu
 }
 
 /// <summary>An ffmpeg job: the input arguments per input, the -filter_complex text with its picture and sound outputs (the sound null
-/// when the span has none), files to delete after the run, and the picture it makes: size, rate and frame count from timeline frame From.</summary>
+/// when the span has none), files to delete after the run, and the picture it makes: size and frame count from timeline frame From.</summary>
 public sealed record RenderJob(IReadOnlyList<IReadOnlyList<string>> Inputs, string FilterGraph, string VideoLabel, string? AudioLabel,
-    List<string> TempFiles, int Width, int Height, FrameRate FrameRate, long From, long Frames)
+    List<string> TempFiles, int Width, int Height, long From, long Frames)
 {
     /// <summary>The sound part of the graph alone, for a sound-only encode.</summary>
     internal string AudioGraph { get; init; } = "";
@@ -136,7 +136,7 @@ public sealed class RenderCompiler
             audio.Add($"[silence]{string.Concat(sounds)}amix=inputs={sounds.Count + 1}:duration=first:normalize=0[a]");
             audioLabel = "[a]";
         }
-        return new RenderJob(inputs, string.Join(";", video.Concat(audio)), "[v]", audioLabel, temp, outWidth, outHeight, rate, request.From, frames)
+        return new RenderJob(inputs, string.Join(";", video.Concat(audio)), "[v]", audioLabel, temp, outWidth, outHeight, request.From, frames)
         {
             AudioGraph = string.Join(";", audio),
         };

@@ -48,7 +48,6 @@ public static class MediaTools
         return new SourceProbe(duration, (int)Number(v, "width"), (int)Number(v, "height"), video is null ? default : RateOf(v), video is not null, audio is not null)
         {
             Codec = Text((video ?? audio).GetValueOrDefault(), "codec_name") ?? "",
-            Bitrate = (long)Number(format, "bit_rate"),
             IsStill = video is not null && (formatName.EndsWith("_pipe") || formatName == "image2"),
             Size = info.Length,
             Modified = info.LastWriteTimeUtc,

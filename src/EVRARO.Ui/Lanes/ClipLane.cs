@@ -167,14 +167,6 @@ public sealed class ClipLane : FrameworkElement
 	private static LaneSelect ModeNow => (Keyboard.Modifiers & ModifierKeys.Control) != 0 ? LaneSelect.Toggle
 		: (Keyboard.Modifiers & ModifierKeys.Shift) != 0 ? LaneSelect.Add : LaneSelect.Replace;
 
-	/// A clip and, unless links are ignored, the lane's clips linked to it. Partners on other tracks are the window's.
-	private IReadOnlyList<string> WithLinks(IEnumerable<LaneClip> group, bool ignoreLinks)
-	{
-		var ids = group.Select(c => c.Id).ToHashSet();
-		HashSet<string> links = ignoreLinks ? [] : _clips.Where(c => ids.Contains(c.Id)).Select(c => c.LinkId).OfType<string>().ToHashSet();
-		return [.. _clips.Where(c => ids.Contains(c.Id) || c.LinkId is { } link && links.Contains(link)).Select(c => c.Id)];
-	}
-
 	private LaneClip? Find(string? id) => id is null ? null : Array.Find(_clips, c => c.Id == id);
 
 	private void OnWave(object? sender, WaveformKey key)
@@ -213,11 +205,11 @@ public sealed class ClipLane : FrameworkElement
 		}
 		var wasPicked = clip.Selected;
 		if (!wasPicked || mode != LaneSelect.Replace)
-			Picked?.Invoke(this, new(clip.Id, mode, WithLinks([clip], ignore), ignore));
+			Picked?.Invoke(this, new(clip.Id, mode, [clip.Id], ignore));   // linked partners are the window's
 		if (wasPicked && mode == LaneSelect.Toggle) return;   // toggled off: nothing to drag
 		var group = wasPicked || mode != LaneSelect.Replace ? _clips.Where(c => c.Selected || c.Id == clip.Id) : [clip];
 		var part = hit.Part is LanePart.None ? LanePart.Body : hit.Part;
-		_drag = new Drag(part, clip, p, hit.Key, part == LanePart.Body ? WithLinks(group, ignore) : [clip.Id], ignore)
+		_drag = new Drag(part, clip, p, hit.Key, part == LanePart.Body ? [.. group.Select(c => c.Id)] : [clip.Id], ignore)
 		{
 			PickOnRelease = wasPicked && mode == LaneSelect.Replace,
 			Before = _clips,
@@ -307,11 +299,11 @@ public sealed class ClipLane : FrameworkElement
 			var axis = Axis;
 			var (a, b) = (axis.FrameAt(Math.Min(drag.From.X, p.X)), axis.FrameAt(Math.Max(drag.From.X, p.X)) + 1);
 			IReadOnlyList<string> ids = drag.Begun ? LaneMath.RangeIds(_clips, a, b) : [];
-			Picked?.Invoke(this, new(null!, ModeNow, drag.Begun ? WithLinks(_clips.Where(c => ids.Contains(c.Id)), drag.IgnoreLinks) : ids, drag.IgnoreLinks));
+			Picked?.Invoke(this, new(null!, ModeNow, ids, drag.IgnoreLinks));
 			InvalidateVisual();
 		}
 		else if (drag.Begun) Tell(drag, GesturePhase.End, p, null);
-		else if (drag.PickOnRelease) Picked?.Invoke(this, new(drag.Clip.Id, LaneSelect.Replace, WithLinks([drag.Clip], drag.IgnoreLinks), drag.IgnoreLinks));
+		else if (drag.PickOnRelease) Picked?.Invoke(this, new(drag.Clip.Id, LaneSelect.Replace, [drag.Clip.Id], drag.IgnoreLinks));
 	}
 
 	/// One phase of a clip drag, measured from the press to p.

@@ -25,7 +25,6 @@ public enum LaneTool { Select, Blade }
 /// One track kind's look and words, as TrackViews keeps them.
 public interface ITrackView
 {
-	TrackKind Kind { get; }
 	double Height { get; }
 	Brush Background { get; }
 	Brush Body { get; }
@@ -35,7 +34,6 @@ public interface ITrackView
 	LaneContent Content { get; }
 	LaneLabel Label { get; }
 	bool Media { get; }
-	bool GapsOnFirst { get; }
 	bool StackDown { get; }
 	string FirstTip { get; }
 	string MoreTip { get; }
