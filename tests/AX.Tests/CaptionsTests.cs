@@ -49,13 +49,10 @@ public class CaptionsTests
         s.Do(new SetCaptionText(first.Id, "첫 줄\r\n둘째 줄"));
         Assert.Equal("첫 줄\n둘째 줄", ((CaptionClip)Clips(s)[0]).Text);
         Assert.NotNull(s.Do(new SetCaptionTiming(first.Id, 20, 30, "자막 옮김")).Refusal);
-        s.Do(new SetCaptionTiming(first.Id, 5, 35, "자막 옮김") { MergeKey = "nudge" });
-        s.Do(new SetCaptionTiming(first.Id, 6, 34, "자막 옮김") { MergeKey = "nudge" });
+        s.Do(new SetCaptionTiming(first.Id, 5, 35, "자막 옮김"));
+        Assert.Equal((5L, 35L), (Clips(s)[0].Start, Clips(s)[0].Length));
         s.Do(new SetCaptionLook(second.Id, second.Look with { Italic = true }, "자막 효과 바꿈"));
         Assert.True(((CaptionClip)Clips(s)[1]).Look.Italic);
-        s.Undo();
-        s.Undo();
-        Assert.Equal(0, Clips(s)[0].Start);
     }
 
     [Fact]

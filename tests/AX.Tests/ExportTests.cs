@@ -117,6 +117,8 @@ public class ExportTests
         s.Do(new SetKeyframing(video, TransformProperty.Zoom, true, 30));
         s.Do(new SetTransformValue(video, TransformProperty.Zoom, 0.5, 45));
         s.Do(new SetKeyframing(video, TransformProperty.Opacity, true, 0));
+        s.Do(new SetKeyframing(video, TransformProperty.PositionY, true, 45));
+        s.Do(new SetTransformValue(video, TransformProperty.PositionY, 60, 45));   // up, as the inspector says
         Caption(s, 15, 15, "HELLO");
         var request = Request(s, 0, 60, Path.Combine(folder.Path, "baked.mp4"));
         var plan = SavePlanner.Plan(request, true);
@@ -130,19 +132,8 @@ public class ExportTests
         Assert.True(await LumaAsync(request.Output, 0, "320:240:0:0") < 20);            // faded in from black
         Assert.True(await LumaAsync(request.Output, 0.7, "120:30:100:105", "YMAX") > 200);  // white letters over grey
         Assert.True(await LumaAsync(request.Output, 1.8, "40:40:0:0") < 20);            // zoomed out: the corner is canvas
-        Assert.InRange(await LumaAsync(request.Output, 1.8, "40:40:140:100"), 100, 150);
-    }
-
-    [Fact]
-    public async Task A_positive_y_moves_the_picture_up_as_the_inspector_says()
-    {
-        using var folder = new TempFolder();
-        var s = await SessionAsync(await GreyAsync(folder));
-        s.Do(new SetTransformValue(Id(s, TrackKind.Video), TransformProperty.PositionY, 60, null));
-        var request = Request(s, 0, 15, Path.Combine(folder.Path, "up.mp4"));
-        await ClipExporter.RunAsync(request, null, CancellationToken.None);
-        Assert.InRange(await LumaAsync(request.Output, 0.2, "320:40:0:0"), 100, 150);   // grey to the top
-        Assert.True(await LumaAsync(request.Output, 0.2, "320:40:0:196") < 20);         // the canvas below it
+        Assert.InRange(await LumaAsync(request.Output, 1.8, "40:40:140:40"), 100, 150); // half size, 60 up: grey from 0 to 120
+        Assert.True(await LumaAsync(request.Output, 1.8, "40:40:140:160") < 20);        // and canvas below it
     }
 
     [Fact]

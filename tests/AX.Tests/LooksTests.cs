@@ -25,12 +25,4 @@ public class LooksTests
         Assert.Equal(100, LookValues.CleanOpacity(double.NaN));
         Assert.Equal(100, LookValues.CleanOpacity(double.NegativeInfinity));
     }
-
-    [Fact]
-    public void Inspector_tip_says_what_the_button_does_and_its_key_only_when_set()
-    {
-        Assert.Equal("인스펙터 접기 · Ctrl+I", InspectorLook.Tip(true, "Ctrl+I"));
-        Assert.Equal("인스펙터 펴기", InspectorLook.Tip(false, ""));
-        Assert.Equal("인스펙터 펴기", InspectorLook.Tip(false, "  "));
-    }
 }

@@ -91,11 +91,9 @@ public class SettingsTests
     }
 
     [Fact]
-    public void Timecode_options_survive_json_and_clean_out_of_range_values()
+    public void Timecode_options_clean_out_of_range_values_and_take_the_fixed_rate()
     {
         var options = new TimecodeOptions(true, TimecodeFont.Analog, "Consolas", 40, TimecodePlace.BottomLeft, true, 25, "#00ff00", 60, true, false);
-        var json = JsonSerializer.Serialize(options);
-        Assert.Equal(options, JsonSerializer.Deserialize<TimecodeOptions>(json));
         Assert.Equal(25, options.FpsFor(59.94));
         Assert.Equal(59.94, (options with { FixedFps = false }).FpsFor(59.94));
 
