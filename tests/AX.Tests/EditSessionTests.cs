@@ -75,4 +75,36 @@ public class EditSessionTests
         Assert.True(session.Undo());
         Assert.Same(start, session.Project);
     }
+
+    [Fact]
+    public async Task Several_media_follow_one_another_with_their_captions_and_a_file_of_nothing_is_skipped()
+    {
+        using var folder = new TempFolder();
+        var a = await TestMedia.VideoAsync(folder, "a.mp4");
+        var b = await TestMedia.VideoAsync(folder, "b.mp4");
+        CaptionFile.Write(CaptionFile.PathFor(b), new CaptionSet { Width = 320, Height = 240, Duration = 2, Captions = [new Caption { Start = 0.5, End = 1, Text = "안녕" }] });
+        VideoPick Pick(string path, SourceProbe probe) => new(path, probe, ProjectFactory.CaptionsBeside(path), probe.Profile);
+
+        var made = EditSession.FromVideos([Pick(a, await MediaTools.ProbeSourceAsync(a)), Pick(folder.File("empty.mp4"), new SourceProbe(0, 0, 0, default, false, false)),
+            Pick(b, await MediaTools.ProbeSourceAsync(b))], EditorTrackSet.Default, "Malgun Gothic");
+        Assert.Equal("empty.mp4 · 영상도 소리도 없음", made.Skipped.Single().Reason);
+        var project = made.Session!.Project;
+        Assert.Equal([0L, 60L], project.FirstTrack(TrackKind.Video)!.Clips.Select(c => c.Start));
+        var caption = Assert.IsType<CaptionClip>(Assert.Single(project.FirstTrack(TrackKind.Caption)!.Clips));
+        Assert.Equal((75L, 15L, "안녕"), (caption.Start, caption.Length, caption.Text));
+        Assert.Equal(a, made.Session.FirstVideo);
+    }
+
+    [Fact]
+    public void Marks_end_after_they_start_and_survive_save_and_reopen()
+    {
+        using var temp = new TempFolder();
+        var session = Session();
+        Assert.NotNull(session.Do(new SetMarks(new ProjectMarks(In: 30, Out: 10))).Refusal);
+        Assert.NotNull(session.Do(new SetMarks(new ProjectMarks(LoopIn: 50, LoopOut: 50))).Refusal);
+        var marks = new ProjectMarks(10, 90, 20, 40);
+        session.Do(new SetMarks(marks));
+        var file = session.SaveAs(Path.Combine(temp.Path, "marks.axe"));
+        Assert.Equal(marks, EditSession.Open(file, temp.Path, null).Project.Marks);
+    }
 }

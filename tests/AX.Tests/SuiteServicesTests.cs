@@ -58,4 +58,18 @@ public class SuiteServicesTests
         Assert.Equal(0, await PackageCheck.RunAsync(Path.Combine(temp.Path, "inst"), true));
         Assert.Equal(3, await PackageCheck.RunAsync(Lay("inst2", "Update.exe", "current/AXE.dll"), true));
     }
+
+    [Fact]
+    public void Emergency_saves_all_run_a_failing_one_logged_and_a_released_one_not()
+    {
+        var why = "test " + Guid.NewGuid().ToString("N");
+        var ran = new List<string>();
+        using var failing = CrashGuard.OnEmergency("broken", _ => throw new IOException("디스크가 찼다 " + why));
+        using var saving = CrashGuard.OnEmergency("project", reason => ran.Add(reason));
+        CrashGuard.OnEmergency("released", _ => ran.Add("released")).Dispose();
+
+        CrashGuard.RunEmergency(why);
+        Assert.Equal([why], ran);
+        Assert.Contains("[emergency:broken] System.IO.IOException: 디스크가 찼다 " + why, File.ReadAllText(CrashGuard.LogPath));
+    }
 }
