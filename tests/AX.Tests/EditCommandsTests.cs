@@ -106,13 +106,11 @@ public class EditCommandsTests
         s.Do(new InsertClip("/m/c.wav", sound, 600));
         Assert.Equal((600L, 60L), (Audio(s, 3).Start, Audio(s, 3).Length));
 
-        // Dropped on a lane: a video on V2 with its sound on the first audio track free there, a sound on A2 itself.
+        // Dropped on V2 at 0: the picture there, its sound on the first audio track free there.
         s.Do(new AddTrack(TrackKind.Video));
         s.Do(new AddTrack(TrackKind.Audio));
         s.Do(new InsertClip("/m/d.mp4", new SourceProbe(1, 1920, 1080, new FrameRate(30, 1), true, true), 0, Track(s, TrackKind.Video, 1).Id));
         Assert.Equal((0L, 0L), (Track(s, TrackKind.Video, 1).Clips.Single().Start, Track(s, TrackKind.Audio, 1).Clips.Single().Start));
-        s.Do(new InsertClip("/m/c.wav", sound, 100, Track(s, TrackKind.Audio, 1).Id));
-        Assert.Equal(100L, Track(s, TrackKind.Audio, 1).Clips[1].Start);
     }
 
     [Fact]

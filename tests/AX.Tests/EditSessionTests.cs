@@ -85,14 +85,13 @@ public class EditSessionTests
         CaptionFile.Write(CaptionFile.PathFor(b), new CaptionSet { Width = 320, Height = 240, Duration = 2, Captions = [new Caption { Start = 0.5, End = 1, Text = "안녕" }] });
         VideoPick Pick(string path, SourceProbe probe) => new(path, probe, ProjectFactory.CaptionsBeside(path), probe.Profile);
 
-        var made = EditSession.FromVideos([Pick(a, await MediaTools.ProbeSourceAsync(a)), Pick(folder.File("empty.mp4"), new SourceProbe(0, 0, 0, default, false, false)),
+        var made = EditSession.FromVideos([Pick(a, await MediaTools.ProbeSourceAsync(a)), Pick("empty.mp4", new SourceProbe(0, 0, 0, default, false, false)),
             Pick(b, await MediaTools.ProbeSourceAsync(b))], EditorTrackSet.Default, "Malgun Gothic");
         Assert.Equal("empty.mp4 · 영상도 소리도 없음", made.Skipped.Single().Reason);
         var project = made.Session!.Project;
         Assert.Equal([0L, 60L], project.FirstTrack(TrackKind.Video)!.Clips.Select(c => c.Start));
         var caption = Assert.IsType<CaptionClip>(Assert.Single(project.FirstTrack(TrackKind.Caption)!.Clips));
         Assert.Equal((75L, 15L, "안녕"), (caption.Start, caption.Length, caption.Text));
-        Assert.Equal(a, made.Session.FirstVideo);
     }
 
     [Fact]

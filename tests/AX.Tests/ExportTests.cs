@@ -185,7 +185,7 @@ public class ExportTests
         using var stop = new CancellationTokenSource();
         var progress = new Stop(stop, folder.Path);
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => ClipExporter.RunAsync(request, progress, stop.Token));
-        Assert.Equal(["long.partial.mp4"], progress.Leftovers);   // what a crash would have left, offered for cleanup
+        Assert.Equal(["long.partial.mp4"], progress.Leftovers);   // what a crash would leave
         OnlySources(folder, "still.png");
 
         var gone = request with { Project = s.Project with { Sources = [s.Project.Sources[0] with { ResolvedPath = null }] } };

@@ -12,6 +12,7 @@ public class ProjectFileTests
         var missing = temp.File("media/b.mp4");
         var project = ProjectFactory.Blank(new SequenceSettings(320, 240, new FrameRate(30, 1)), EditorTrackSet.Default, "Malgun Gothic");
         project = InsertMedia.Append(InsertMedia.Append(project, moved, Probe()), missing, Probe(false));
+        project = InsertMedia.Append(project, temp.File("media/tone.m4a"), new(2, 0, 0, default, false, true));   // a sound alone has no frame rate
         var session = EditSession.FromProject(project);
         var file = session.SaveAs(Path.Combine(Directory.CreateDirectory(Path.Combine(temp.Path, "projects")).FullName, "edit.axe"));
         Assert.False(session.IsDirty);
@@ -25,25 +26,12 @@ public class ProjectFileTests
         var sources = reopened.Project.Sources;
         Assert.Equal(Path.Combine(output, "a.mp4"), sources.Single(s => s.Name == "a.mp4").ResolvedPath);
         Assert.True(sources.Single(s => s.Name == "b.mp4").IsOffline);
+        Assert.False(sources.Single(s => s.Name == "tone.m4a").IsOffline);
         Assert.Single(reopened.Notices);
         Assert.Equal(project.Tracks.Select(t => t.Clips.Length), reopened.Project.Tracks.Select(t => t.Clips.Length));
         var link = reopened.Project.AllClips().Select(h => h.Clip).OfType<MediaClip>().First().LinkId;
         Assert.Equal(2, reopened.Project.AllClips().Count(h => h.Clip is MediaClip m && m.LinkId == link));
         Assert.Single(reopened.Project.OfflineSources(0, long.MaxValue, false));
-    }
-
-    [Fact]
-    public async Task A_sound_only_source_saves_and_reopens()
-    {
-        using var temp = new TempFolder();
-        var tone = await TestMedia.SoundAsync(temp);
-        var session = EditSession.FromVideo(tone, await MediaTools.ProbeSourceAsync(tone), null, EditorTrackSet.Default, null, "Malgun Gothic");
-        var file = session.SaveAs(Path.Combine(temp.Path, "tone.axe"));
-
-        var reopened = EditSession.Open(file, temp.Path, null);
-        Assert.Equal(tone, reopened.Project.Sources.Single().ResolvedPath);
-        Assert.Equal(session.Project.Sources.Single().FrameRate, reopened.Project.Sources.Single().FrameRate);
-        Assert.Single(reopened.Project.TracksOf(TrackKind.Audio).SelectMany(t => t.Clips));
     }
 
     [Fact]

@@ -64,12 +64,12 @@ public class SuiteServicesTests
     {
         var why = "test " + Guid.NewGuid().ToString("N");
         var ran = new List<string>();
-        using var failing = CrashGuard.OnEmergency("broken", _ => throw new IOException("디스크가 찼다 " + why));
+        using var failing = CrashGuard.OnEmergency("broken", _ => throw new IOException(why));
         using var saving = CrashGuard.OnEmergency("project", reason => ran.Add(reason));
         CrashGuard.OnEmergency("released", _ => ran.Add("released")).Dispose();
 
         CrashGuard.RunEmergency(why);
         Assert.Equal([why], ran);
-        Assert.Contains("[emergency:broken] System.IO.IOException: 디스크가 찼다 " + why, File.ReadAllText(CrashGuard.LogPath));
+        Assert.Contains("[emergency:broken] System.IO.IOException: " + why, File.ReadAllText(CrashGuard.LogPath));
     }
 }

@@ -135,7 +135,6 @@ public sealed class EditSession
 
     public bool Redo() => Move(_redo, _undo, false);
 
-    /// <summary>Takes the last step off one list onto the other; the project as it was before it (undo) or after it (redo).</summary>
     bool Move(List<Step> from, List<Step> to, bool back)
     {
         if (InGesture) FinishGesture(false);

@@ -13,7 +13,7 @@ public static class InsertMedia
     public static Project Append(Project project, string path, SourceProbe probe) => At(project, path, probe, project.SequenceLength());
 
     /// <summary>The media placed at a frame on V1/A1, its source added (or reused when the file is already one). On a video lane the
-    /// picture goes there and its sound on the first audio track free there; on an audio lane the sound goes there.</summary>
+    /// picture goes there, its sound on the first audio track free there; on an audio lane the sound does.</summary>
     public static Project At(Project project, string path, SourceProbe probe, long frame, string? trackId = null)
     {
         var source = project.Sources.FirstOrDefault(s => string.Equals(s.ResolvedPath, path, StringComparison.OrdinalIgnoreCase))
