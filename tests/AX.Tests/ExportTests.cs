@@ -198,11 +198,11 @@ public class ExportTests
     /// <summary>Stops the export at its first progress report, noting the leftovers the folder would show then.</summary>
     sealed class Stop(CancellationTokenSource stop, string folder) : IProgress<double>
     {
-        public List<string> Leftovers { get; } = [];
+        public List<string>? Leftovers { get; private set; }
 
         public void Report(double value)
         {
-            Leftovers.AddRange(EVRARO.LeftoverExports.Find(folder, DateTime.UtcNow + EVRARO.LeftoverExports.Fresh).Select(f => f.Name));
+            Leftovers ??= [.. EVRARO.LeftoverExports.Find(folder, DateTime.UtcNow + EVRARO.LeftoverExports.Fresh).Select(f => f.Name)];
             stop.Cancel();
         }
     }
