@@ -106,7 +106,7 @@ public sealed class EditorSettings : SettingsBook<EditorSettings.State>
     public IReadOnlyList<string> MediaKinds => Current.MediaKinds;
 
     /// <summary>Saving speed per transcode format id in MB/s; a format with no sample yet isn't in the map.</summary>
-    public IReadOnlyDictionary<string, double> SaveSpeeds => Current.SaveSpeeds;
+    public IReadOnlyDictionary<string, double> SaveSpeeds => Current.SaveSpeeds ?? new Dictionary<string, double>();
 
     /// <summary>Timeline rows you folded shut by hand, persisted so they stay shut across launches.</summary>
     public IReadOnlyList<string> MediaFolded => Current.MediaFolded ?? [];
