@@ -58,6 +58,8 @@ public class ToolMessagesTests
         Assert.Equal("nested", File.ReadAllText(Path.Combine(to, "day", "shot.png")));
         Assert.Equal(elsewhere, StorageMover.Follow(elsewhere, from, to, result.Outcome));
         Assert.Equal(clip, StorageMover.Follow(clip, from, to, null));
+        var root = Path.GetPathRoot(clip)!;   // a drive root's files follow too
+        Assert.Equal(Path.Combine(to, "clip.mp4"), StorageMover.Follow(Path.Combine(root, "clip.mp4"), root, to, new Dictionary<string, string> { ["clip.mp4"] = "clip.mp4" }));
 
         // Nothing left to move, or the same folder: no move and nothing to say.
         Assert.Equal(new StorageMoveResult(false, null, null), StorageMover.Move(from, to));

@@ -19,7 +19,7 @@ public static class MediaFolders
         var root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(folder));
         var full = Path.GetFullPath(path);
         return full.StartsWith(root, StringComparison.OrdinalIgnoreCase)
-            && (full.Length == root.Length || full[root.Length] is '\\' or '/');
+            && (full.Length == root.Length || Path.EndsInDirectorySeparator(root) || full[root.Length] is '\\' or '/');
     }
 
     /// <summary>The folders a browser shows under a folder, by name: no hidden or app folders; none when unreadable.</summary>
