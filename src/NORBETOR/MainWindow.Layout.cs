@@ -368,7 +368,7 @@ public sealed partial class MainWindow {
 			Labelled("기준", Choices(Btn(TcRateClip, "클립", "클립의 프레임 레이트로 세기"), Btn(TcRate24, "24", "24 fps 로 세기"), Btn(TcRate30, "30", "30 fps 로 세기"),
 				Btn(TcRate60, "60", "60 fps 로 세기"), Btn(TcRateCustom, "직접", "프레임 레이트 직접 적기"))),
 			Labelled("fps", TcCustomFps, into: TcCustomRow),
-			Labelled("글꼴", Choices(Btn(TcFontAnalog, "디지털", "일곱 칸 숫자"), Btn(TcFontDefault, "기본", "고정폭 글꼴"), Btn(TcFontSystem, "시스템", "고른 글꼴"))),
+			Labelled("글꼴", Choices(Btn(TcFontAnalog, "디지털", "일곱 칸 숫자"), Btn(TcFontDefault, "기본", "Segoe UI 글꼴"), Btn(TcFontSystem, "시스템", "고른 글꼴"))),
 			Labelled("자리", Choices(Btn(TcPlaceTop, "위", "화면 위쪽"), Btn(TcPlaceBottom, "아래", "화면 아래쪽"))),
 			Labelled("크기", Range(TcSize, 8, 200, 34, 1), Readout(TcSizeText, "34")),
 			Labelled("색", TcColorField), Labelled("불투명도", TcOpacity));

@@ -3,7 +3,7 @@ using System.Text.RegularExpressions;
 
 namespace AX.Base;
 
-/// <summary>How the timecode readout is drawn: the chosen font family, a plain monospace, or seven-segment digits.</summary>
+/// <summary>How the timecode readout is drawn: the chosen font family, the editor's own Segoe UI, or seven-segment digits.</summary>
 public enum TimecodeFont { Family, Mono, Analog }
 
 /// <summary>The row the readouts sit on: frame count on the left, time on the right.</summary>
